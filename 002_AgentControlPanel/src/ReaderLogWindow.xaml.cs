@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.ServiceModel;
+using Agent.Data.Remote;
+using Agent.ControlPanel.Remote;
+
+namespace Agent.ControlPanel
+{
+    /// <summary>
+    /// Interaction logic for ReaderLogWindow.xaml
+    /// </summary>
+    public partial class ReaderLogWindow : Window
+    {
+        public ReaderLogWindow(long printerId, DateTime scanTime)
+        {
+            InitializeComponent();
+
+            scanDate.Content = scanTime.ToString("yyyy-MM-dd HH:mm:ss");
+
+            AgentControlClient client = new AgentControlClient();
+            try
+            {
+                client.Open();
+
+                if (client.State != CommunicationState.Opened)
+                {
+                    ErrorMessageBox box = new ErrorMessageBox("Error connecting to agent.", "Error", new Uri("http://support.example/entries/agent-troubleshooting"));
+                    box.ShowDialog();
+                }
+
+                List<MeterEvent> readers = client.GetEventsFor(printerId);
+                readerGrid.ItemsSource = readers;
+                readerGrid.Items.Refresh();
+            }
+            catch (EndpointNotFoundException)
+            {
+                ErrorMessageBox box = new ErrorMessageBox("Agent service is not running. Check service status.", "Error", new Uri("http://support.example/entries/agent-troubleshooting"));
+                box.ShowDialog();
+            }
+            catch (Exception ex)
+            {
+                ErrorMessageBox box = new ErrorMessageBox("Agent error." + ex.Message, "Error", new Uri("http://support.example/entries/agent-troubleshooting"));
+                box.ShowDialog();
+            }
+
+           
+
+            
+        }
+
+        private void CloseClick(object sender, RoutedEventArgs e)
+        {
+            this.Close();
+        }
+    }
+}
