@@ -6,12 +6,16 @@ cd "$(dirname "$0")"
 
 need=()
 command -v mono >/dev/null || need+=(mono-complete)
+command -v snmpsimd >/dev/null || need+=(snmpsim)
 if [ ${#need[@]} -gt 0 ]; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
 
 dotnet build PrinterAgent.sln -nologo -v q
+
+bash stubs/printers/start.sh
+trap 'bash stubs/printers/stop.sh' EXIT
 
 out=$(mktemp)
 mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/bin/Debug/net48/Tests.dll -noappdomain | tee "$out" || true
