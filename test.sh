@@ -7,6 +7,7 @@ cd "$(dirname "$0")"
 need=()
 command -v mono >/dev/null || need+=(mono-complete)
 command -v snmpsimd >/dev/null || need+=(snmpsim)
+[ -f /usr/lib/cli/Nini-1.1/Nini.dll ] || need+=(libnini-cil-dev)
 if [ ${#need[@]} -gt 0 ]; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
@@ -18,7 +19,7 @@ bash stubs/printers/start.sh
 trap 'bash stubs/printers/stop.sh' EXIT
 
 out=$(mktemp)
-mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/bin/Debug/net48/Tests.dll -noappdomain | tee "$out" || true
+mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/bin/Debug/net48/Tests.dll | tee "$out" || true
 totals=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*' "$out" | tail -1)
 total=$(echo "$totals" | sed -E 's/Total: ([0-9]+).*/\1/')
 errors=$(echo "$totals" | sed -E 's/.*Errors: ([0-9]+).*/\1/')

@@ -108,7 +108,7 @@ namespace Agent.SnmpService
             var uri = server.Scheme + "://" + server.Authority + "/" + CommonFrontItUtils.AppConfig.GetAppSetting<string>("UpdateVersionXmlName");
             var autoUpdateCheckIntervalDuration = CommonFrontItUtils.AppConfig.GetAppSetting<int>("AutoUpdateCheckIntervalDurationInSeconds");
 
-            if (proxy == ProxyType.Custom) {
+            if (proxy == ProxyType.Manual) {
                 _log.Info("AutoUpdater  using PROXY");
                 string proxyString = proxyUri.IsAbsoluteUri ? proxyUri.Scheme + "://" + proxyUri.Host + ":" + proxyUri.Port : proxyUri.OriginalString;
                 _autoUpdateManager = new AutoUpdateManager(
@@ -216,14 +216,16 @@ namespace Agent.SnmpService
             _configManager = new ConfigManager();
             _reportManager = new ReportManager(_configManager, _printerManager);
 
-            _configThread = new Thread(ObtainConfigAndStartWorkers);
+            _configThread = new Thread(ObtainConfigAndStartWorkers) { IsBackground = true };
             _configThread.Start();
         }
 
         public void OnStop()
         {
             _log.Info("Stopping");
-            StopWorkers();
+            if (IsConfigured) {
+                StopWorkers();
+            }
             _log.Info("Stopped");
         }
 

@@ -65,7 +65,7 @@ namespace Agent.SnmpService.Manager
         {
             Log = log4net.LogManager.GetLogger(typeof(DiscoveryManager));
             Log.InfoFormat("Initializing AutoUpdateManager with updateXmlUrl {0} and checkInterval of {1} seconds. Using ProxyUrl {2}, ProxyAuth {3} ProxyUID {4}, ProxyPWD{5} ",
-                updateXmlUrl, intervalDurationInSeconds, updateProxyUrl, proxyAuth == ProxyAuthentication.WithCredentials? "Yes": "No", proxyLogin, string.IsNullOrEmpty(proxyPwd) ? "" : "*****");
+                updateXmlUrl, intervalDurationInSeconds, updateProxyUrl, proxyAuth == ProxyAuthentication.Basic? "Yes": "No", proxyLogin, string.IsNullOrEmpty(proxyPwd) ? "" : "*****");
             _configManager = configManager;
             _waitLoopCancellation = new CancellationTokenSource();
             var token = _waitLoopCancellation.Token;
@@ -78,7 +78,7 @@ namespace Agent.SnmpService.Manager
                     var autoUpdater = new AutoUpdater(updateXmlUrl);
                     autoUpdater.ProxyEnabled = true;
                     autoUpdater.ProxyURL = updateProxyUrl;
-                    if (proxyAuth == ProxyAuthentication.WithCredentials)
+                    if (proxyAuth == ProxyAuthentication.Basic)
                     {
                         autoUpdater.LoginUserName = proxyLogin;
                         autoUpdater.LoginUserPass = proxyPwd;

@@ -87,7 +87,7 @@ namespace Agent.SnmpService.Manager
 				else if (settings.ConfigConnection.ProxyType == ProxyType.Manual)
 				{
 					_log.InfoFormat("Proxy: manual");
-					if (settings.ConfigConnection.ProxyAuth == ProxyAuthentication.Anonymous)
+					if (settings.ConfigConnection.ProxyAuth == ProxyAuthentication.None)
 					{
 						binding.UseDefaultWebProxy = false;
 						binding.ProxyAddress = settings.ConfigConnection.ProxyUri;
@@ -148,7 +148,7 @@ namespace Agent.SnmpService.Manager
                 else if (_settings.ConfigConnection.ProxyType == ProxyType.Manual)
                 {
                     _log.InfoFormat("Proxy: manual");
-                    if (_settings.ConfigConnection.ProxyAuth == ProxyAuthentication.Anonymous)
+                    if (_settings.ConfigConnection.ProxyAuth == ProxyAuthentication.None)
                     {
                         binding.UseDefaultWebProxy = false;
                         binding.ProxyAddress = _settings.ConfigConnection.ProxyUri;

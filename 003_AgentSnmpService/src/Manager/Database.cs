@@ -118,7 +118,7 @@ namespace Agent.SnmpService.Manager
         {
             if (Connection != null)
             {
-                Connection.Close();
+                Connection.Dispose();
                 Connection = null;
             }
         }

@@ -1,4 +1,3 @@
-using Agent.SnmpService.Dto;
 
 namespace Agent.SnmpService.Manager
 {

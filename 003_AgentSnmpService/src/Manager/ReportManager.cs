@@ -6,7 +6,6 @@ using log4net;
 using System.Reflection;
 using System.Net.NetworkInformation;
 
-using Server.Data;
 using Agent.Data.CollectedData;
 using _valrevel.SnmpReportDto;
 
@@ -55,7 +54,7 @@ namespace Agent.SnmpService.Manager
                     case 2: return DeviceStatusType.Unknown;
                     case 3: return DeviceStatusType.Idle;
                     case 4: return DeviceStatusType.Printing;
-                    case 5: return DeviceStatusType.WarmUp;
+                    case 5: return DeviceStatusType.Warmup;
                 }
             }
             return null;
@@ -82,37 +81,37 @@ namespace Agent.SnmpService.Manager
             {
                 case 1: return ConsumableType.Other;
                 case 2: return ConsumableType.Unknown;
-                case 3: return ConsumableType.TonerCartridge;
-                case 4: return ConsumableType.Wrapper;
-                case 5: return ConsumableType.Fuser;
-                case 6: return ConsumableType.Cleaner;
-                case 7: return ConsumableType.FuserOilWick;
-                case 8: return ConsumableType.TransferUnit;
-                case 9: return ConsumableType.DeviceCleaner;
-                case 10: return ConsumableType.TransferCleaningUnit;
-                case 11: return ConsumableType.ImageUnit;
-                case 12: return ConsumableType.InkCartridge;
-                case 13: return ConsumableType.InkRibbon;
-                case 14: return ConsumableType.WasteCollectionBox;
-                case 15: return ConsumableType.WasteInkTank;
-                case 16: return ConsumableType.WasteInkCollector;
-                case 17: return ConsumableType.SilverHalideFilm;
-                case 18: return ConsumableType.HotStampFilm;
+                case 3: return ConsumableType.Toner;
+                case 4: return ConsumableType.WasteToner;
+                case 5: return ConsumableType.Ink;
+                case 6: return ConsumableType.InkCartridge;
+                case 7: return ConsumableType.InkRibbon;
+                case 8: return ConsumableType.WasteInk;
+                case 9: return ConsumableType.OrganicPhotoConductor;
+                case 10: return ConsumableType.Developer;
+                case 11: return ConsumableType.FuserOil;
+                case 12: return ConsumableType.SolidWax;
+                case 13: return ConsumableType.RibbonWax;
+                case 14: return ConsumableType.WasteWax;
+                case 15: return ConsumableType.Fuser;
+                case 16: return ConsumableType.CoronaWire;
+                case 17: return ConsumableType.FuserOilWick;
+                case 18: return ConsumableType.CleanerUnit;
                 case 19: return ConsumableType.FuserCleaningPad;
-                case 20: return ConsumableType.TransferBelt;
-                case 21: return ConsumableType.CarbonPack;
+                case 20: return ConsumableType.TransferUnit;
+                case 21: return ConsumableType.TonerCartridge;
                 case 22: return ConsumableType.FuserOiler;
-                case 23: return ConsumableType.WasteWaterTank;
-                case 24: return ConsumableType.WasteToner;
-                case 25: return ConsumableType.HandlingBrushRoller;
-                case 26: return ConsumableType.TrayCleaner;
-                case 27: return ConsumableType.Ink;
+                case 23: return ConsumableType.Water;
+                case 24: return ConsumableType.WasteWater;
+                case 25: return ConsumableType.GlueWaterAdditive;
+                case 26: return ConsumableType.WastePaper;
+                case 27: return ConsumableType.BindingSupply;
                 case 28: return ConsumableType.BandingSupply;
                 case 29: return ConsumableType.StitchingWire;
                 case 30: return ConsumableType.ShrinkWrap;
                 case 31: return ConsumableType.PaperWrap;
                 case 32: return ConsumableType.Staples;
-                case 33: return ConsumableType.BlackAndColorCarbonPack;
+                case 33: return ConsumableType.Inserts;
                 case 34: return ConsumableType.Covers;
             }
             return null;
@@ -124,22 +123,22 @@ namespace Agent.SnmpService.Manager
         {
             switch (key)
             {
-                case 3: return UnitsType.Hours;
-                case 4: return UnitsType.Feet;
-                case 5: return UnitsType.Meters;
-                case 6: return UnitsType.Items;
-                case 7: return UnitsType.Sheets;
-                case 8: return UnitsType.Impressions;
-                case 9: return UnitsType.Percent;
-                case 11: return UnitsType.BytesGrams;
-                case 12: return UnitsType.Milliliters;
-                case 13: return UnitsType.MilliliterOz;
-                case 14: return UnitsType.Inches;
-                case 15: return UnitsType.Millimeters;
-                case 16: return UnitsType.V;
-                case 17: return UnitsType.A;
-                case 18: return UnitsType.W;
-                case 19: return UnitsType.Hz;
+                case 3: return UnitsType.In00001;
+                case 4: return UnitsType.Micrometers;
+                case 5: return UnitsType.Characters;
+                case 6: return UnitsType.Lines;
+                case 7: return UnitsType.Impressions;
+                case 8: return UnitsType.Sheets;
+                case 9: return UnitsType.DotRows;
+                case 11: return UnitsType.Hours;
+                case 12: return UnitsType.Oz0001;
+                case 13: return UnitsType.G01;
+                case 14: return UnitsType.FlOz001;
+                case 15: return UnitsType.Ml01;
+                case 16: return UnitsType.Feet;
+                case 17: return UnitsType.Meters;
+                case 18: return UnitsType.Items;
+                case 19: return UnitsType.Percent;
             }
             return null;
         }

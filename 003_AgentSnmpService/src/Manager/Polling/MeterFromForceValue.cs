@@ -53,7 +53,7 @@ namespace Agent.SnmpService.Manager.Polling
                     return (p, m) => p.SerialNumber = m;
                 case PrinterMeter.Location:
                     return (p, m) => p.Location = m;
-                case PrinterMeter.PrintTotalImpresions:
+                case PrinterMeter.PrintTotal:
                     return (p, m) => p.PrintTotal = ReadNumber(m);
                 case PrinterMeter.BwTotal:
                     return (p, m) => p.BwTotal = ReadNumber(m);
@@ -61,13 +61,13 @@ namespace Agent.SnmpService.Manager.Polling
                     return (p, m) => p.ColorTotal = ReadNumber(m);
                 case PrinterMeter.PrintColor:
                     return (p, m) => p.PrintColor = ReadNumber(m);
-                case PrinterMeter.PrintBwImpresions:
+                case PrinterMeter.PrintBwImpressions:
                     return (p, m) => p.PrintBwImpressions = ReadNumber(m);
-                case PrinterMeter.PrintColorImpressionsLevel1:
+                case PrinterMeter.PrintColorLevel1:
                     return (p, m) => p.PrintColorLevel1 = ReadNumber(m);
-                case PrinterMeter.PrintColorImpressionsLevel2:
+                case PrinterMeter.PrintColorLevel2:
                     return (p, m) => p.PrintColorLevel2 = ReadNumber(m);
-                case PrinterMeter.PrintColorImpressionsLevel3:
+                case PrinterMeter.PrintColorLevel3:
                     return (p, m) => p.PrintColorLevel3 = ReadNumber(m);
                 case PrinterMeter.PrintImpressionsTotal:
                     return (p, m) => p.PrintImpressionsTotal = ReadNumber(m);
@@ -127,7 +127,7 @@ namespace Agent.SnmpService.Manager.Polling
                     return (p, m) => p.A3CopyBw = ReadNumber(m);
                 case PrinterMeter.A3CopyColor:
                     return (p, m) => p.A3CopyColor = ReadNumber(m);
-                case PrinterMeter.A5Total:
+                case PrinterMeter.A5:
                     return (p, m) => p.A5Total = ReadNumber(m);
                 case PrinterMeter.A5Bw:
                     return (p, m) => p.A5Bw = ReadNumber(m);
@@ -161,7 +161,7 @@ namespace Agent.SnmpService.Manager.Polling
                     return (p, m) => p.PowerOnCount = ReadNumber(m);
                 case PrinterMeter.DeviceStatus:
                     return (p, m) => p.DeviceStatus = ReadNumber(m);
-                case PrinterMeter.State:
+                case PrinterMeter.PrinterStatus:
                     return (p, m) => p.PrinterStatus = ReadNumber(m);
                 case PrinterMeter.A3FaxBw:
                     return (p, m) => p.A3FaxBw = ReadNumber(m);
@@ -195,7 +195,7 @@ namespace Agent.SnmpService.Manager.Polling
                     return (p, m) => p.ScanMonoOr2Color = ReadNumber(m);
                 case PrinterMeter.Custom1Bw:
                     return (p, m) => p.Custom1Bw = ReadNumber(m);
-                case PrinterMeter.Custom1BColor:
+                case PrinterMeter.Custom12Color:
                     return (p, m) => p.Custom12Color = ReadNumber(m);
                 case PrinterMeter.Custom1Color:
                     return (p, m) => p.Custom1Color = ReadNumber(m);
@@ -203,7 +203,7 @@ namespace Agent.SnmpService.Manager.Polling
                     return (p, m) => p.Custom1Total = ReadNumber(m);
                 case PrinterMeter.Custom2Bw:
                     return (p, m) => p.Custom2Bw = ReadNumber(m);
-                case PrinterMeter.Custom2BColor:
+                case PrinterMeter.Custom22Color:
                     return (p, m) => p.Custom22Color = ReadNumber(m);
                 case PrinterMeter.Custom2Color:
                     return (p, m) => p.Custom2Color = ReadNumber(m);

@@ -103,11 +103,9 @@ namespace Agent.SnmpService.Manager.Polling
                     return (p, m) => p.A3CopyTotal = ReadDivideBy(m, p.A3CopyTotal);
                 case PrinterMeter.A3CopyBw:
                     return (p, m) => p.A3CopyBw = ReadDivideBy(m, p.A3CopyBw);
-                // The enum member is spelled A3CpyColor while the property is A3CopyColor; both
-                // names must be kept as written.
-                case PrinterMeter.A3CpyColor:
+                case PrinterMeter.A3CopyColor:
                     return (p, m) => p.A3CopyColor = ReadDivideBy(m, p.A3CopyColor);
-                case PrinterMeter.A5Total:
+                case PrinterMeter.A5:
                     return (p, m) => p.A5Total = ReadDivideBy(m, p.A5Total);
                 case PrinterMeter.A5Bw:
                     return (p, m) => p.A5Bw = ReadDivideBy(m, p.A5Bw);
@@ -129,9 +127,9 @@ namespace Agent.SnmpService.Manager.Polling
                     return (p, m) => p.TonerRemainingPagesMagenta = ReadDivideBy(m, p.TonerRemainingPagesMagenta);
                 case PrinterMeter.TonerRemainingPagesYellow:
                     return (p, m) => p.TonerRemainingPagesYellow = ReadDivideBy(m, p.TonerRemainingPagesYellow);
-                case PrinterMeter.Pagecount:
+                case PrinterMeter.PageCount:
                     return (p, m) => p.PageCount = ReadDivideBy(m, p.PageCount);
-                case PrinterMeter.PowerON:
+                case PrinterMeter.PowerOnCount:
                     return (p, m) => p.PowerOnCount = ReadDivideBy(m, p.PowerOnCount);
                 default:
                     throw new ArgumentException(string.Format("Cannot get setter for field of type {0}",meter),"meter");
@@ -143,7 +141,7 @@ namespace Agent.SnmpService.Manager.Polling
         {
             // Rejects definitions of any other type, because GetConfig below expects the
             // ModifyValue config shape.
-            if (task.Type != PollTaskType.MeterModifyValue)
+            if (task.Type != PollTaskType.ModifyValue)
                 throw new ArgumentException();
 
             var config = task.GetConfig<ModifyValueConfig>();

@@ -93,19 +93,19 @@ namespace Agent.SnmpService.Manager.Polling
             switch (meter) {
                 case PrinterMeter.FaxColor:
                     return (p, i) => p.FaxColorIncludedInTotals = i;
-                case PrinterMeter.FaxTotal:
+                case PrinterMeter.FaxBw:
                     return (p, i) => p.FaxBwIncludedInTotals = i;
                 case PrinterMeter.ScanColor:
                     return (p, i) => p.ScanColorIncludedInTotals = i;
-                case PrinterMeter.ScanTotal:
+                case PrinterMeter.ScanBw:
                     return (p, i) => p.ScanBwIncludedInTotals = i;
-                case PrinterMeter.Print3PBw:
+                case PrinterMeter.A3PrintBw:
                     return (p, i) => p.A3PrintBwIncludedInTotals = i;
-                case PrinterMeter.Print3FcTotal:
+                case PrinterMeter.A3PrintColor:
                     return (p, i) => p.A3PrintColorIncludedInTotals = i;
-                case PrinterMeter.Copy3PBw:
+                case PrinterMeter.A3CopyBw:
                     return (p, i) => p.A3CopyBwIncludedInTotals = i;
-                case PrinterMeter.Copy3FcTotal:
+                case PrinterMeter.A3CopyColor:
                     return (p, i) => p.A3CopyColorIncludedInTotals = i;
                 default:
                     break;
@@ -127,13 +127,13 @@ namespace Agent.SnmpService.Manager.Polling
                     return (p, m) => p.SerialNumber = ReadText (m);
                 case PrinterMeter.Location:
                     return (p, m) => p.Location = ReadText (m);
-                case PrinterMeter.Total:
+                case PrinterMeter.PrintTotal:
                     return (p, m) => p.PrintTotal = ReadNumber (m);
                 case PrinterMeter.BwTotal:
                     return (p, m) => p.BwTotal = ReadNumber (m);
                 case PrinterMeter.ColorTotal:
                     return (p, m) => p.ColorTotal = ReadNumber (m);
-                case PrinterMeter.PrintColorTotal:
+                case PrinterMeter.PrintColor:
                     return (p, m) => p.PrintColor = ReadNumber (m);
                 case PrinterMeter.PrintBwImpressions:
                     return (p, m) => p.PrintBwImpressions = ReadNumber (m);
@@ -145,43 +145,43 @@ namespace Agent.SnmpService.Manager.Polling
                     return (p, m) => p.PrintColorLevel3 = ReadNumber (m);
                 case PrinterMeter.PrintImpressionsTotal:
                         return (p, m) => p.PrintImpressionsTotal = ReadNumber (m);
-                case PrinterMeter.Print2Color:
+                case PrinterMeter.PrintColorTotal:
                     return (p, m) => p.PrintColorTotal = ReadNumber (m);
-                case PrinterMeter.BwTotalPrint:
+                case PrinterMeter.PrintBwTotal:
                     return (p, m) => p.PrintBwTotal = ReadNumber (m);
-                case PrinterMeter.BwPrint:
+                case PrinterMeter.PrintBw:
                     return (p, m) => p.PrintBw = ReadNumber (m);
                 case PrinterMeter.CopyTotal:
                     return (p, m) => p.CopyTotal = ReadNumber (m);
-                case PrinterMeter.Copy2Color:
+                case PrinterMeter.CopyColor:
                     return (p, m) => p.CopyColor = ReadNumber (m);
                 case PrinterMeter.CopyBw:
                     return (p, m) => p.CopyBw = ReadNumber (m);
-                case PrinterMeter.FaxColorTotal:
+                case PrinterMeter.FaxTotal:
                     return (p, m) => p.FaxTotal = ReadNumber (m);
                 case PrinterMeter.FaxColor:
                     return (p, m) => p.FaxColor = ReadNumber (m);
-                case PrinterMeter.FaxTotal:
+                case PrinterMeter.FaxBw:
                     return (p, m) => p.FaxBw = ReadNumber (m);
-                case PrinterMeter.ScanBwTotal:
+                case PrinterMeter.ScanTotal:
                     return (p, m) => p.ScanTotal = ReadNumber (m);
                 case PrinterMeter.ScanColor:
                     return (p, m) => p.ScanColor = ReadNumber (m);
-                case PrinterMeter.ScanTotal:
+                case PrinterMeter.ScanBw:
                     return (p, m) => p.ScanBw = ReadNumber (m);
-                case PrinterMeter.BlackTonerLevel:
+                case PrinterMeter.TonerLevelBlack:
                     return (p, m) => p.TonerLevelBlack = ReadNumber (m);
-                case PrinterMeter.CyanTonerLevel:
+                case PrinterMeter.TonerLevelCyan:
                     return (p, m) => p.TonerLevelCyan = ReadNumber (m);
-                case PrinterMeter.MagentaTonerLevel:
+                case PrinterMeter.TonerLevelMagenta:
                     return (p, m) => p.TonerLevelMagenta = ReadNumber (m);
-                case PrinterMeter.YellowTonerLevel:
+                case PrinterMeter.TonerLevelYellow:
                     return (p, m) => p.TonerLevelYellow = ReadNumber (m);
                 case PrinterMeter.Name:
                     return (p, m) => p.Name = ReadText (m);
                 case PrinterMeter.LifeCountA4:
                     return (p, m) => p.LifeCountA4 = ReadNumber (m);
-                case PrinterMeter.LifeCountTabloid:
+                case PrinterMeter.LifeCountA3:
                     return (p, m) => p.LifeCountA3 = ReadNumber (m);
                 case PrinterMeter.DuplexTotal:
                     return (p, m) => p.DuplexTotal = ReadNumber (m);
@@ -189,39 +189,39 @@ namespace Agent.SnmpService.Manager.Polling
                     return (p, m) => p.DuplexBw = ReadNumber (m);
                 case PrinterMeter.DuplexColor:
                     return (p, m) => p.DuplexColor = ReadNumber (m);
-                case PrinterMeter.Print3PTotal:
+                case PrinterMeter.A3PrintTotal:
                     return (p, m) => p.A3PrintTotal = ReadNumber (m);
-                case PrinterMeter.Print3PBw:
+                case PrinterMeter.A3PrintBw:
                     return (p, m) => p.A3PrintBw = ReadNumber (m);
-                case PrinterMeter.Print3FcTotal:
+                case PrinterMeter.A3PrintColor:
                     return (p, m) => p.A3PrintColor = ReadNumber (m);
-                case PrinterMeter.Copy3PTotal:
+                case PrinterMeter.A3CopyTotal:
                     return (p, m) => p.A3CopyTotal = ReadNumber (m);
-                case PrinterMeter.Copy3PBw:
+                case PrinterMeter.A3CopyBw:
                     return (p, m) => p.A3CopyBw = ReadNumber (m);
-                case PrinterMeter.Copy3FcTotal:
+                case PrinterMeter.A3CopyColor:
                     return (p, m) => p.A3CopyColor = ReadNumber (m);
-                case PrinterMeter.Print5Total:
+                case PrinterMeter.A5:
                     return (p, m) => p.A5Total = ReadNumber (m);
-                case PrinterMeter.Print5Bw:
+                case PrinterMeter.A5Bw:
                     return (p, m) => p.A5Bw = ReadNumber (m);
-                case PrinterMeter.Print5Color:
+                case PrinterMeter.A5Color:
                     return (p, m) => p.A5Color = ReadNumber (m);
-                case PrinterMeter.BlackMaxTonerLevel:
+                case PrinterMeter.TonerMaxCapacityBlack:
                     return (p, m) => p.TonerMaxCapacityBlack = ReadNumber (m);
-                case PrinterMeter.CyanMaxTonerLevel:
+                case PrinterMeter.TonerMaxCapacityCyan:
                     return (p, m) => p.TonerMaxCapacityCyan = ReadNumber (m);
-                case PrinterMeter.MagentaMaxTonerLevel:
+                case PrinterMeter.TonerMaxCapacityMagenta:
                     return (p, m) => p.TonerMaxCapacityMagenta = ReadNumber (m);
-                case PrinterMeter.YellowMaxTonerLevel:
+                case PrinterMeter.TonerMaxCapacityYellow:
                     return (p, m) => p.TonerMaxCapacityYellow = ReadNumber (m);
-                case PrinterMeter.BlackTonerPrintedPages:
+                case PrinterMeter.TonerRemainingPagesBlack:
                     return (p, m) => p.TonerRemainingPagesBlack = ReadNumber (m);
-                case PrinterMeter.CyanTonerPrintedPages:
+                case PrinterMeter.TonerRemainingPagesCyan:
                     return (p, m) => p.TonerRemainingPagesCyan = ReadNumber (m);
-                case PrinterMeter.MagentaTonerPrintedPages:
+                case PrinterMeter.TonerRemainingPagesMagenta:
                     return (p, m) => p.TonerRemainingPagesMagenta = ReadNumber (m);
-                case PrinterMeter.YellowTonerPrintedPages:
+                case PrinterMeter.TonerRemainingPagesYellow:
                     return (p, m) => p.TonerRemainingPagesYellow = ReadNumber (m);
                 case PrinterMeter.MacAddress:
                     return (p, m) => p.Discovery.MacAddressData = ReadPhysicalAddress (m);
@@ -233,35 +233,35 @@ namespace Agent.SnmpService.Manager.Polling
                     return (p, m) => p.DeviceStatus = ReadNumber (m);
                 case PrinterMeter.PrinterStatus:
                     return (p, m) => p.PrinterStatus = ReadNumber (m);
-                case PrinterMeter.Copy2Fax:
+                case PrinterMeter.A3FaxBw:
                     return (p, m) => p.A3FaxBw = ReadNumber (m);
-                case PrinterMeter.Copy4Fax:
+                case PrinterMeter.A3FaxColor:
                     return (p, m) => p.A3FaxColor = ReadNumber (m);
-                case PrinterMeter.Copy8Fax:
+                case PrinterMeter.A3FaxMonoOr2Color:
                     return (p, m) => p.A3FaxMonoOr2Color = ReadNumber (m);
-                case PrinterMeter.Copy2Scan:
+                case PrinterMeter.A3ScanBw:
                     return (p, m) => p.A3ScanBw = ReadNumber (m);
-                case PrinterMeter.Copy4Scan:
+                case PrinterMeter.A3ScanColor:
                     return (p, m) => p.A3ScanColor = ReadNumber (m);
-                case PrinterMeter.Copy8Scan:
+                case PrinterMeter.A3ScanMonoOr2Color:
                     return (p, m) => p.A3ScanMonoOr2Color = ReadNumber (m);
-                case PrinterMeter.Copy8Copy:
+                case PrinterMeter.A3CopyMonoOr2Color:
                     return (p, m) => p.A3CopyMonoOr2Color = ReadNumber (m);
-                case PrinterMeter.Copy8Print:
+                case PrinterMeter.A3PrintMonoOr2Color:
                     return (p, m) => p.A3PrintMonoOr2Color = ReadNumber (m);
                 case PrinterMeter.ScanFaxBw:
                     return (p, m) => p.ScanFaxBw = ReadNumber (m);
                 case PrinterMeter.ScanFaxColor:
                     return (p, m) => p.ScanFaxColor = ReadNumber (m);
-                case PrinterMeter.ScanFax2Color:
+                case PrinterMeter.ScanFaxMonoOr2Color:
                     return (p, m) => p.ScanFaxMonoOr2Color = ReadNumber (m);
-                case PrinterMeter.Print2Print:
+                case PrinterMeter.PrintMonoOr2Color:
                     return (p, m) => p.PrintMonoOr2Color = ReadNumber (m);
-                case PrinterMeter.Copy2Copy:
+                case PrinterMeter.CopyMonoOr2Color:
                     return (p, m) => p.CopyMonoOr2Color = ReadNumber (m);
-                case PrinterMeter.Fax2Fax:
+                case PrinterMeter.FaxMonoOr2Color:
                     return (p, m) => p.FaxMonoOr2Color = ReadNumber (m);
-                case PrinterMeter.ScanTotalScan:
+                case PrinterMeter.ScanMonoOr2Color:
                     return (p, m) => p.ScanMonoOr2Color = ReadNumber (m);
                 case PrinterMeter.Custom1Bw:
                     return (p, m) => p.Custom1Bw = ReadNumber (m);

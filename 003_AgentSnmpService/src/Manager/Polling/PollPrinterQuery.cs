@@ -6,11 +6,8 @@ using Agent.Data.CollectedData;
 using Lextm.SharpSnmpLib;
 using Lextm.SharpSnmpLib.Messaging;
 using Server.Data.PollTasks;
-using Agent.SnmpService.Manager.FindPrinters;
 using System.Diagnostics;
 using System.Net.NetworkInformation;
-using Agent.SnmpService.Manager.Utilities;
-using Agent.SnmpService.Manager.Helpers;
 
 namespace Agent.SnmpService.Manager.Polling
 {
@@ -975,27 +972,27 @@ namespace Agent.SnmpService.Manager.Polling
         }
 
         /// <summary>
-        /// These are the tasks that are neither SaveEveryScan nor SaveEveryProcessed. They run
+        /// These are the tasks that are neither ForceValue nor ModifyValue. They run
         /// first among the user tasks.
         /// </summary>
         protected void InitializeUserTasks(List<PollTaskDefinition> definitions)
         {
             UserTasks = definitions
-                .Where(d => d.Type != PollTaskType.SaveEveryScan && d.Type != PollTaskType.SaveEveryProcessed)
+                .Where(d => d.Type != PollTaskType.ForceValue && d.Type != PollTaskType.ModifyValue)
                 .Select(d => PollQuery.CreateTaskFor(this, d)).ToList();
         }
 
         protected void InitializeUserForceTasks(List<PollTaskDefinition> definitions)
         {
             UserForceValues = definitions
-                .Where(d => d.Type == PollTaskType.SaveEveryScan)
+                .Where(d => d.Type == PollTaskType.ForceValue)
                 .Select(d => PollQuery.CreateTaskFor(this, d)).ToList();
         }
 
         protected void InitializeUserModifyValueTasks(List<PollTaskDefinition> definitions)
         {
             UserModifyValues = definitions
-                .Where(d => d.Type == PollTaskType.SaveEveryProcessed)
+                .Where(d => d.Type == PollTaskType.ModifyValue)
                 .Select(d => PollQuery.CreateTaskFor(this, d)).ToList();
         }
 

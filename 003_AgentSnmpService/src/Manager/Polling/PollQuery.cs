@@ -143,9 +143,9 @@ namespace Agent.SnmpService.Manager.Polling
             {
                 case PollTaskType.MeterFromOid:
                     return new MeterFromOidQuery(parent, definition);
-                case PollTaskType.MeterForceValue:
+                case PollTaskType.ForceValue:
                     return new MeterFromForceValue(parent, definition);
-                case PollTaskType.MeterModifyValue:
+                case PollTaskType.ModifyValue:
                     return new MeterFromModifyValue(parent, definition);
                 default:
                     throw new ArgumentException();
