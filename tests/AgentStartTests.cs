@@ -26,6 +26,7 @@ namespace Tests
             var status = service.GetAgentStatus();
             Assert.NotNull(status.NextDiscovery);
             Assert.NotNull(status.NextPoll);
+            Assert.Equal("No data collected yet", status.PreviousReportStatus);
             var dbFile = settings.GetFullFilePath("poll.db");
             Assert.Equal(new[] { "2.2.0", Assembly.GetAssembly(typeof(AgentProgram)).GetName().Version.ToString() }, StandIns.Query(dbFile, "SELECT dbVersion, agentVersion FROM Versions")[0]);
             Assert.Contains("AutoUpdateFinished " + StandIns.Location, File.ReadAllText(Path.Combine(StandIns.Output, "autoupdate.log")));

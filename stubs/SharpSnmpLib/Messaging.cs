@@ -127,6 +127,11 @@ namespace Lextm.SharpSnmpLib.Messaging
         public int RequestId { get { return Pdu.RequestId.ToInt32(); } }
         public ErrorCode ErrorStatus { get { return Pdu.ErrorStatus.ToErrorCode(); } }
         public IList<Variable> Variables { get { return Pdu.Variables; } }
+
+        public override string ToString()
+        {
+            return Pdu.ToString();
+        }
     }
 
     public sealed class ReportMessage : ISnmpMessage

@@ -580,9 +580,9 @@ ORDER BY a.ipAddress ASC";
         }
 
         /// <summary>
-        /// Keeps the database small. It finds the two most recent ended polls, deletes readings and
-        /// polls outside what must be kept, and then compacts the file. All of this runs under the
-        /// Database lock, so no save interleaves with it.
+        /// Keeps the database small. It finds the last and the last reported polls, deletes
+        /// readings and polls outside what must be kept, and then compacts the file. All of this
+        /// runs under the Database lock, so no save interleaves with it.
         /// </summary>
         public void VacuumDb() 
         {
@@ -590,8 +590,8 @@ ORDER BY a.ipAddress ASC";
                 long lastPollId;
                 long lastReportedPollId;
 
-                // Only polls with an endDate count. The newest is treated as the last poll and the
-                // next as the last reported one. Ties on endDate are broken by startDate.
+                // Only polls with an endDate count. The newest is the last poll; the last reported
+                // one is the next report's start. Ties on endDate are broken by startDate.
                 using (SQLiteCommand cmd = Database.Connection.CreateCommand()) {
                     cmd.CommandText = @"select ID
                                         from Poll
@@ -599,28 +599,30 @@ ORDER BY a.ipAddress ASC";
                                         order by endDate desc, startDate desc;";
 
                     using (SQLiteDataReader reader = cmd.ExecuteReader()) {
-                        // With no ended poll, or only one, nothing is trimmed. The method returns
-                        // before any delete runs.
+                        // With no ended poll, or none reported, nothing is trimmed. The method
+                        // returns before any delete runs.
                         if (!reader.Read()) 
                             return;
                         lastPollId = (long)reader["ID"];
-                        if (!reader.Read()) 
-                            return;
-                        lastReportedPollId = (long)reader["ID"];
                     }
                 }
+                var lastReportedPoll = GetLastReportedPoll();
+                if (lastReportedPoll == null)
+                    return;
+                lastReportedPollId = lastReportedPoll.Id.Value;
                 // The subquery keeps the two newest readings per discovered printer by MeterTime.
-                // Everything else is deleted, apart from rows whose ID equals one of the two poll
-                // ids bound below.
+                // Everything else is deleted, apart from the readings of the two polls bound
+                // below.
                 using (SQLiteCommand cmd = Database.Connection.CreateCommand()) {
-                    cmd.CommandText = @"delete from PolledPrinter  where ID != @id1 and ID != @id2 and ID not IN( SELECT a.ID FROM PolledPrinter a WHERE a.ID IN (SELECT b.ID FROM PolledPrinter b where b.discoveredPrinterID = a.discoveredPrinterID order by b.MeterTime DESC LIMIT 2)
+                    cmd.CommandText = @"delete from PolledPrinter  where pollID != @id1 and pollID != @id2 and ID not IN( SELECT a.ID FROM PolledPrinter a WHERE a.ID IN (SELECT b.ID FROM PolledPrinter b where b.discoveredPrinterID = a.discoveredPrinterID order by b.MeterTime DESC LIMIT 2)
 ORDER BY  a.discoveredPrinterID asc, a.MeterTime DESC)";
                     cmd.Parameters.Add("id1", DbType.Int64).Value = lastPollId;
                     cmd.Parameters.Add("id2", DbType.Int64).Value = lastReportedPollId;
                     cmd.ExecuteNonQuery();
                 }
                 // This runs after the PolledPrinter delete, so that polls left without readings
-                // are removed. The two newest ended polls are kept even when they are empty.
+                // are removed. The last and the last reported polls are kept even when they are
+                // empty.
                 using (SQLiteCommand cmd = Database.Connection.CreateCommand()) {
                     cmd.CommandText = @"delete from Poll where ID != @id1 and ID != @id2 and ID not in (select distinct pollID from PolledPrinter)";
                     cmd.Parameters.Add("id1", DbType.Int64).Value = lastPollId;
@@ -801,9 +803,9 @@ ORDER BY  a.discoveredPrinterID asc, a.MeterTime DESC)";
                             cmd2.Parameters.Add("@polledPrinterID", DbType.UInt64).Value = printer.Id;
                             cmd2.Parameters.Add("@type", DbType.UInt32).Value = p.Type;
                             cmd2.Parameters.Add("@units", DbType.UInt32).Value = p.Units;
-                            cmd2.Parameters.Add("@level", DbType.UInt32).Value = p.Level;
+                            cmd2.Parameters.Add("@level", DbType.Int64).Value = p.Level;
                             cmd2.Parameters.Add("@colorantValue", DbType.String, 255).Value = p.ColorantValue;
-                            cmd2.Parameters.Add("@maxCapacity", DbType.UInt32).Value = p.MaxCapacity;
+                            cmd2.Parameters.Add("@maxCapacity", DbType.Int64).Value = p.MaxCapacity;
                             cmd2.Parameters.Add("@description", DbType.String, 255).Value = p.Description;
 
                             p.Id = Convert.ToInt64(cmd2.ExecuteScalar());
@@ -843,8 +845,8 @@ ORDER BY  a.discoveredPrinterID asc, a.MeterTime DESC)";
                             cmd2.Parameters.Add("@polledPrinterID", DbType.UInt64).Value = printer.Id;
                             cmd2.Parameters.Add("@units", DbType.UInt32).Value = p.Unit;
                             cmd2.Parameters.Add("@status", DbType.UInt32).Value = p.Status;
-                            cmd2.Parameters.Add("@currentCapacity", DbType.UInt32).Value = p.CurrentCapacity;
-                            cmd2.Parameters.Add("@maxCapacity", DbType.UInt32).Value = p.MaxCapacity;
+                            cmd2.Parameters.Add("@currentCapacity", DbType.Int64).Value = p.CurrentCapacity;
+                            cmd2.Parameters.Add("@maxCapacity", DbType.Int64).Value = p.MaxCapacity;
                             cmd2.Parameters.Add("@mediaName", DbType.String, 255).Value = p.MediaName;
                             cmd2.Parameters.Add("@description", DbType.String, 255).Value = p.Description;
                             p.Id = Convert.ToInt64(cmd2.ExecuteScalar());
@@ -861,8 +863,8 @@ ORDER BY  a.discoveredPrinterID asc, a.MeterTime DESC)";
                             cmd2.Parameters.Add("@polledPrinterID", DbType.UInt64).Value = printer.Id;
                             cmd2.Parameters.Add("@units", DbType.UInt32).Value = p.Unit;
                             cmd2.Parameters.Add("@status", DbType.UInt32).Value = p.Status;
-                            cmd2.Parameters.Add("@remainingCapacity", DbType.UInt32).Value = p.RemainingCapacity;
-                            cmd2.Parameters.Add("@maxCapacity", DbType.UInt32).Value = p.MaxCapacity;
+                            cmd2.Parameters.Add("@remainingCapacity", DbType.Int64).Value = p.RemainingCapacity;
+                            cmd2.Parameters.Add("@maxCapacity", DbType.Int64).Value = p.MaxCapacity;
                             cmd2.Parameters.Add("@description", DbType.String, 255).Value = p.Description;
                             p.Id = Convert.ToInt64(cmd2.ExecuteScalar());
                         }

@@ -62,7 +62,7 @@ namespace Agent.SnmpService.Manager.Polling
         protected readonly ObjectIdentifier AlertDescription = new ObjectIdentifier("1.3.6.1.2.1.43.18.1.1.8");
         protected readonly ObjectIdentifier AlertTime = new ObjectIdentifier("1.3.6.1.2.1.43.18.1.1.9");
 
-        protected readonly ObjectIdentifier PageCount = new ObjectIdentifier("1.3.6.1.2.1.43.12.1.1.4");
+        protected readonly ObjectIdentifier PageCount = new ObjectIdentifier("1.3.6.1.2.1.43.10.2.1.4.1.1");
         protected readonly ObjectIdentifier PowerOnCount = new ObjectIdentifier("1.3.6.1.2.1.43.10.2.1.5.1.1");
         protected readonly ObjectIdentifier SysUpTimeCount = new ObjectIdentifier("1.3.6.1.2.1.1.3.0");
         protected readonly ObjectIdentifier DeviceStatus = new ObjectIdentifier("1.3.6.1.2.1.25.3.2.1.5.1");
@@ -78,7 +78,7 @@ namespace Agent.SnmpService.Manager.Polling
 
         protected readonly ObjectIdentifier OutputRoot = new ObjectIdentifier("1.3.6.1.2.1.43.9.2");
         protected readonly ObjectIdentifier OutputMaxCapacity = new ObjectIdentifier("1.3.6.1.2.1.43.9.2.1.4");
-        protected readonly ObjectIdentifier OutputDescription = new ObjectIdentifier("1.3.6.1.2.1.43.9.12");
+        protected readonly ObjectIdentifier OutputDescription = new ObjectIdentifier("1.3.6.1.2.1.43.9.2.1.12");
         protected readonly ObjectIdentifier OutputRemainingCapacity = new ObjectIdentifier("1.3.6.1.2.1.43.9.2.1.5");
         protected readonly ObjectIdentifier OutputUnits = new ObjectIdentifier("1.3.6.1.2.1.43.9.2.1.3");
         protected readonly ObjectIdentifier OutputDelivery = new ObjectIdentifier("1.3.6.1.2.1.43.9.2.1.20");
@@ -88,15 +88,15 @@ namespace Agent.SnmpService.Manager.Polling
         protected readonly ObjectIdentifier CoverDescription = new ObjectIdentifier("1.3.6.1.2.1.43.6.1.1.2");
         protected readonly ObjectIdentifier CoverStatus = new ObjectIdentifier("1.3.6.1.2.1.43.6.1.1.3");
         
-        protected readonly ObjectIdentifier PrinterName = new ObjectIdentifier("1.3.6.1.2.1.43.5.1.1.16");
-        protected readonly ObjectIdentifier PrinterSerialNumber = new ObjectIdentifier("1.3.6.1.2.1.43.5.1.1.17");
+        protected readonly ObjectIdentifier PrinterName = new ObjectIdentifier("1.3.6.1.2.1.43.5.1.1.16.1");
+        protected readonly ObjectIdentifier PrinterSerialNumber = new ObjectIdentifier("1.3.6.1.2.1.43.5.1.1.17.1");
 
 
         protected readonly ObjectIdentifier PrinterCurrentOperator = new ObjectIdentifier("1.3.6.1.2.1.43.5.1.1.4");
         protected readonly ObjectIdentifier PrinterServicePerson = new ObjectIdentifier("1.3.6.1.2.1.43.5.1.1.5");
         
         /*Sluzy do odroznienia drukarki monochromatycznej od kolorowej*/
-        protected readonly ObjectIdentifier PrinterMarkerTechnology = new ObjectIdentifier("1.3.6.1.2.1.43.10.2.1.2");
+        protected readonly ObjectIdentifier PrinterMarkerTechnology = new ObjectIdentifier("1.3.6.1.2.1.43.10.2.1.2.1.1");
 
         protected readonly ObjectIdentifier PrinterColorantMarkerIndex = new ObjectIdentifier("1.3.6.1.2.1.43.12.1.1.2.1");
 
@@ -500,8 +500,9 @@ namespace Agent.SnmpService.Manager.Polling
                 var snmpQuery = SnmpQuery.Factory.Create(printer.Discovery);
                 var root = InputRoot.ToNumerical();
                 var queryResults = snmpQuery.QueryList(InputRoot);
-                // The group key is the first arc after the table root.
-                var results = queryResults.GroupBy(m => m.Pdu.Variables[0].Id.ToNumerical().Skip(root.Length).First());
+                // The group key is the tray's row index, the arc after the table's entry, column
+                // and device index.
+                var results = queryResults.GroupBy(m => m.Pdu.Variables[0].Id.ToNumerical().Skip(root.Length + 3).First());
                 inputTrays.AddRange(results.Select(ReadInputTray).ToList());
             }
             catch (Exception ex)
@@ -558,9 +559,8 @@ namespace Agent.SnmpService.Manager.Polling
 
                 var root = OutputRoot.ToNumerical();
                 var queryResults = snmpQuery.QueryList(OutputRoot);
-                // The group key is the first arc after the table root, the same rule as for the
-                // input trays.
-                var results = queryResults.GroupBy(m => m.Pdu.Variables[0].Id.ToNumerical().Skip(root.Length).First());
+                // The group key is the tray's row index, the same rule as for the input trays.
+                var results = queryResults.GroupBy(m => m.Pdu.Variables[0].Id.ToNumerical().Skip(root.Length + 3).First());
                 outputTrays.AddRange(results.Select(ReadOutputTray).ToList());
             }
             catch (Exception ex)
@@ -610,7 +610,7 @@ namespace Agent.SnmpService.Manager.Polling
 
                 var root = CoverRoot.ToNumerical();
                 var queryResults = snmpQuery.QueryList(CoverRoot);
-                var results = queryResults.GroupBy(m => m.Pdu.Variables[0].Id.ToNumerical().Skip(root.Length).First());
+                var results = queryResults.GroupBy(m => m.Pdu.Variables[0].Id.ToNumerical().Skip(root.Length + 3).First());
                 covers.AddRange(results.Select(ReadCover).ToList());
             }
             catch (Exception ex)
@@ -897,6 +897,10 @@ namespace Agent.SnmpService.Manager.Polling
                 Log.DebugFormat("Sn is {0}", printer.SerialNumber);
                 printer.Technology = GetPrinterTechnology(query) ?? -1;
                 Log.DebugFormat("Technology is {0} ({1})", printer.Technology, printer.TechnologyText);
+                printer.PageCount = GetPageCount(query);
+                printer.PowerOnCount = GetPowerOnCount(query);
+                printer.DeviceStatus = GetDeviceStatus(query);
+                printer.PrinterStatus = GetPrinterStatus(query);
                 var colorCount = GetColorantCount(query);
                 if (colorCount.HasValue)
                 {

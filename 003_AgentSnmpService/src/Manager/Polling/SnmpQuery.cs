@@ -162,9 +162,8 @@ namespace Agent.SnmpService.Manager.Polling
 				}
 				catch (TimeoutException)
 				{
-					// The loop condition and variables are unchanged here, so the same request is
-					// sent again.
-					continue;
+					// A printer that stops answering ends the walk with what it gave so far.
+					break;
 				}
 
 				var resp = response.Pdu;

@@ -199,6 +199,19 @@ namespace Agent.SnmpService.Manager.Tasks
         }
 
         /// <summary>
+        /// Takes the next work item off the enumerator the workers share, one worker at a time.
+        /// </summary>
+        private bool NextItem(out object item)
+        {
+            lock (_iter)
+            {
+                var more = _iter.MoveNext();
+                item = more ? _iter.Current : null;
+                return more;
+            }
+        }
+
+        /// <summary>
         /// Work item that has arrived
         /// </summary>
         /// <param name="o"></param>
@@ -209,12 +222,13 @@ namespace Agent.SnmpService.Manager.Tasks
             var index = (int)o;
 
             // loop through the work items
-            while (_iter.MoveNext() && !Terminating)
+            object current;
+            while (NextItem(out current) && !Terminating)
             {
                 Thread th;
                 // Held in a per-iteration local so the delegate runs this item and not a later
                 // one.
-                var workItem = _iter.Current;
+                var workItem = current;
                 ThreadStart workerExecution = delegate
                 {
                     _tasks.OnItemArrived(workItem);

@@ -1,0 +1,57 @@
+using System;
+using System.Net;
+using Agent.Data.CollectedData;
+using Agent.SnmpService;
+using Xunit;
+
+namespace Tests
+{
+    [CollectionDefinition("Agent")]
+    public class AgentCollection : ICollectionFixture<AgentFixture>
+    {
+    }
+
+    /// <summary>
+    /// The agent as AgentProgram joins it, started against the stand-ins and run until both
+    /// printers have a reading; stopped when the collection's tests are done.
+    /// </summary>
+    public sealed class AgentFixture : IDisposable
+    {
+        public AgentFixture()
+        {
+            AgentProgram.Create(StandIns.FreshDataFolder());
+            StandIns.OnOwnThread(() => AgentProgram.Service.OnStart(new string[0]));
+            StandIns.WaitFor(() => Reading(StandIns.Colour) != null && Reading(StandIns.Mono) != null, 90);
+        }
+
+        public static DiscoveredPrinter Printer(string address)
+        {
+            return AgentProgram.PrinterManager.GetByIp(IPAddress.Parse(address));
+        }
+
+        /// <summary>
+        /// The newest reading of the printer found at the address, or null.
+        /// </summary>
+        public static PolledPrinter Reading(string address)
+        {
+            var printer = Printer(address);
+            return printer == null ? null : AgentProgram.PrinterManager.GetLastPolled(printer.IpAddress, printer.MacAddressData);
+        }
+
+        /// <summary>
+        /// Polls now and waits for that poll to end.
+        /// </summary>
+        public static Poll PollNow(int seconds = 60)
+        {
+            var before = AgentProgram.PrinterManager.GetLastPoll().Id;
+            AgentProgram.Service.ForcePollingNow();
+            StandIns.WaitFor(() => AgentProgram.PrinterManager.GetLastPoll().Id > before, seconds);
+            return AgentProgram.PrinterManager.GetLastPoll();
+        }
+
+        public void Dispose()
+        {
+            AgentProgram.Service.OnStop();
+        }
+    }
+}
