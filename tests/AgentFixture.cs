@@ -13,7 +13,8 @@ namespace Tests
 
     /// <summary>
     /// The agent as AgentProgram joins it, started against the stand-ins and run until both
-    /// printers have a reading; stopped when the collection's tests are done.
+    /// printers have a reading and a report went out; stopped when the collection's tests are
+    /// done.
     /// </summary>
     public sealed class AgentFixture : IDisposable
     {
@@ -21,7 +22,7 @@ namespace Tests
         {
             AgentProgram.Create(StandIns.FreshDataFolder());
             StandIns.OnOwnThread(() => AgentProgram.Service.OnStart(new string[0]));
-            StandIns.WaitFor(() => Reading(StandIns.Colour) != null && Reading(StandIns.Mono) != null, 90);
+            StandIns.WaitFor(() => Reading(StandIns.Colour) != null && Reading(StandIns.Mono) != null && AgentProgram.Service.GetAgentStatus().PreviousReportSuccess, 90);
         }
 
         public static DiscoveredPrinter Printer(string address)

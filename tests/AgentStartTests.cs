@@ -22,6 +22,7 @@ namespace Tests
             StandIns.WaitFor(() => service.GetAgentStatus().PreviousReportStatus != "Service is starting...");
 
             Assert.True(service.IsConfigured);
+            Assert.True(StandIns.Logged("Agent control host initialized"));
             Assert.Equal(StandIns.Server.ServiceUri, service.GetConfigConnection().ServerUri);
             var status = service.GetAgentStatus();
             Assert.NotNull(status.NextDiscovery);
