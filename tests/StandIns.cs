@@ -83,7 +83,15 @@ namespace Tests
 
         public static bool Logged(string message)
         {
-            return Log.GetEvents().Any(e => e.RenderedMessage.Contains(message));
+            return Logged(message, 0);
+        }
+
+        /// <summary>
+        /// True when more than that many log lines hold the message.
+        /// </summary>
+        public static bool Logged(string message, int times)
+        {
+            return Log.GetEvents().Count(e => e.RenderedMessage.Contains(message)) > times;
         }
 
         private static MemoryAppender StartLog()
