@@ -65,7 +65,7 @@ namespace Agent.ControlPanel
                         {
                             case ProxyAuthentication.None:
                                 break;
-                            case ProxyAuthentication.Manual:
+                            case ProxyAuthentication.Basic:
                                 useProxyAuth.IsChecked = true;
                                 userName.Text = connection.Username;
                                 password.Password = connection.Password;
@@ -190,7 +190,7 @@ namespace Agent.ControlPanel
                     connection.ProxyUri = proxyUri.Uri;
                     if (useProxyAuth.IsChecked == true)
                     {
-                        connection.ProxyAuth = ProxyAuthentication.Manual;
+                        connection.ProxyAuth = ProxyAuthentication.Basic;
                         connection.Username = userName.Text;
                         connection.Password = password.Password;
                     }

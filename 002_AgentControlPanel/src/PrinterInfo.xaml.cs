@@ -12,6 +12,7 @@ namespace Agent.ControlPanel {
     using System.Windows.Media.Animation;
     using Data;
     using Data.Helpers;
+    using CollectedData = Agent.Data.CollectedData;
     
     using System.Xaml;
     
