@@ -10,6 +10,11 @@ for dir in */; do
         --process-user=nobody --process-group=nogroup \
         --cache-dir=/tmp/agent-printers-cache-$n --logging-method=null &
     echo $! >> $pids
+    # Wait (at most 30 s) until it listens: /proc/net/udp names 127.0.0.n:161 as 0n00007F:00A1.
+    for try in $(seq 1 300); do
+        grep -q "$(printf '%02X00007F:00A1' $n)" /proc/net/udp && break
+        sleep 0.1
+    done
     n=$((n + 1))
 done
-sleep 5
+sleep 1
