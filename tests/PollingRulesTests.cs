@@ -100,16 +100,11 @@ namespace Tests
             return ServerDataTests.Task(1, type, fields);
         }
 
-        private static bool Run(PollQuery query, PolledPrinter printer)
-        {
-            return query.Update(printer);
-        }
-
         [Fact]
         public void OidReadersTakeNumbersOfEveryTypeAndTextAndRejectTheRest()
         {
             var printer = Printer();
-            Func<string, string, bool> read = (meter, oid) => Run(new MeterFromOidQuery(null, Task(PollTaskType.MeterFromOid, "Meter", meter, "Oid", oid, "IncludeInTotals", "true")), printer);
+            Func<string, string, bool> read = (meter, oid) => new MeterFromOidQuery(null, Task(PollTaskType.MeterFromOid, "Meter", meter, "Oid", oid, "IncludeInTotals", "true")).Update(printer);
 
             Assert.True(read("PrintBw", "1.3.6.1.4.1.55501.2.1.1.0"));
             Assert.True(read("CopyBw", "1.3.6.1.4.1.55501.2.1.3.0"));
@@ -132,7 +127,7 @@ namespace Tests
             Func<string, string, Tuple<bool, long?>> read = (model, matcher) =>
             {
                 var printer = Printer(model: model);
-                var result = Run(new MeterFromOidQuery(null, Task(PollTaskType.MeterFromOid, "Meter", "CopyBw", "Oid", "1.3.6.1.4.1.55501.2.1.3.0", "ModelMatcher", matcher)), printer);
+                var result = new MeterFromOidQuery(null, Task(PollTaskType.MeterFromOid, "Meter", "CopyBw", "Oid", "1.3.6.1.4.1.55501.2.1.3.0", "ModelMatcher", matcher)).Update(printer);
                 return Tuple.Create(result, printer.CopyBw);
             };
 
@@ -146,7 +141,7 @@ namespace Tests
         public void ForcedValuesFallBackWhenTheyDoNotParse()
         {
             var printer = Printer();
-            Func<string, string, bool> force = (meter, value) => Run(new MeterFromForceValue(null, Task(PollTaskType.ForceValue, "Meter", meter, "ForceValue", value)), printer);
+            Func<string, string, bool> force = (meter, value) => new MeterFromForceValue(null, Task(PollTaskType.ForceValue, "Meter", meter, "ForceValue", value)).Update(printer);
 
             Assert.True(force("IsColor", "yes"));
             Assert.True(force("PrintTotal", "12,5"));
@@ -164,7 +159,7 @@ namespace Tests
             var printer = Printer();
             printer.PrintTotal = 123456;
             printer.PageCount = -1500;
-            Func<string, string, bool> divide = (meter, by) => Run(new MeterFromModifyValue(null, Task(PollTaskType.ModifyValue, "Meter", meter, "ModifyArgumentValue", by)), printer);
+            Func<string, string, bool> divide = (meter, by) => new MeterFromModifyValue(null, Task(PollTaskType.ModifyValue, "Meter", meter, "ModifyArgumentValue", by)).Update(printer);
 
             Assert.True(divide("PrintTotal", "1000"));
             Assert.True(divide("PageCount", "1000"));
