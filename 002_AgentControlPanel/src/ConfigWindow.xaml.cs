@@ -78,11 +78,13 @@ namespace Agent.ControlPanel
             }
             catch (EndpointNotFoundException)
             {
+                client.Abort();
                 ErrorMessageBox box = new ErrorMessageBox("Agent service is not running. Check service status.", "Error", new Uri("http://support.example/entries/agent-troubleshooting"));
                 box.ShowDialog();
             }
             catch (Exception ex)
             {
+                client.Abort();
                 ErrorMessageBox box = new ErrorMessageBox("Agent error connecting to agent." + ex.Message, "Error", new Uri("http://support.example/entries/agent-troubleshooting"));
                 box.ShowDialog();
             }
@@ -198,22 +200,22 @@ namespace Agent.ControlPanel
                 client.SetConfigConnection(connection);
 
                 client.Close();
+
+                DialogResult = true;
+                Close();
             }
             catch (EndpointNotFoundException)
             {
+                client.Abort();
                 ErrorMessageBox box = new ErrorMessageBox("Agent service is not running. Check service status.","Error", new Uri("http://support.example/entries/agent-troubleshooting"));
                 box.ShowDialog();
             }
             catch (Exception ex)
             {
+                client.Abort();
                 ErrorMessageBox box = new ErrorMessageBox("Agent error." + ex.Message, "Error", new Uri("http://support.example/entries/agent-troubleshooting"));
                 box.ShowDialog();
             }
-
-
-            DialogResult = true;
-            Close();
-
         }
 
         private void ProxyTypeChanged(object sender, RoutedEventArgs e)
@@ -283,7 +285,9 @@ namespace Agent.ControlPanel
             bool retval = false;
             Uri temp;
 
-            if (Uri.TryCreate(text, UriKind.RelativeOrAbsolute, out temp))
+            // UriBuilder takes a relative text as a host after "http://", so that must parse too.
+            if (Uri.TryCreate(text, UriKind.RelativeOrAbsolute, out temp) &&
+                (temp.IsAbsoluteUri || Uri.TryCreate("http://" + text, UriKind.Absolute, out temp)))
             {
                 retval = true;
             }

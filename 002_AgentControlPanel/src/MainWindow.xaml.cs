@@ -41,10 +41,12 @@ namespace Agent.ControlPanel
             }
             catch (EndpointNotFoundException)
             {
+                client.Abort();
                 new ErrorMessageBox("Agent service is not running. Check service status.", "Error", HelpUri).ShowDialog();
             }
             catch (Exception ex)
             {
+                client.Abort();
                 new ErrorMessageBox("Agent error." + ex.Message, "Error", HelpUri).ShowDialog();
             }
             return false;

@@ -32,14 +32,17 @@ namespace Agent.ControlPanel
                 List<MeterEvent> readers = client.GetEventsFor(printerId);
                 readerGrid.ItemsSource = readers;
                 readerGrid.Items.Refresh();
+                client.Close();
             }
             catch (EndpointNotFoundException)
             {
+                client.Abort();
                 ErrorMessageBox box = new ErrorMessageBox("Agent service is not running. Check service status.", "Error", new Uri("http://support.example/entries/agent-troubleshooting"));
                 box.ShowDialog();
             }
             catch (Exception ex)
             {
+                client.Abort();
                 ErrorMessageBox box = new ErrorMessageBox("Agent error." + ex.Message, "Error", new Uri("http://support.example/entries/agent-troubleshooting"));
                 box.ShowDialog();
             }

@@ -48,7 +48,7 @@ namespace Agent.ControlPanel.Observable
         {
             _suppressNotification = true;
 
-            for (int i = to; i > from; i--)
+            for (int i = to; i >= from; i--)
                 RemoveAt(i);
 
             _suppressNotification = false;
