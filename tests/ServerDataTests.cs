@@ -46,13 +46,22 @@ namespace Tests
         }
 
         [Fact]
-        public void TasksOfOtherTypesSortById()
+        public void TasksOfOtherTypesSortByTypeThenId()
         {
             var force = Task(9, PollTaskType.ForceValue, "Meter", "Model", "ForceValue", "X");
             var oid = OidTask(4, PrinterMeter.Model, vendor: 11, parent: 2);
 
             Assert.True(force.CompareTo(oid) > 0);
             Assert.True(oid.CompareTo(force) < 0);
+
+            // A lower Id of another type does not break the tiers: the order stays transitive.
+            var definition = OidTask(1, PrinterMeter.PrintTotal, vendor: 11, parent: 3);
+            var lowerForce = Task(2, PollTaskType.ForceValue, "Meter", "Model", "ForceValue", "X");
+            var defaultTier = OidTask(3, PrinterMeter.PrintTotal);
+            Assert.True(lowerForce.CompareTo(defaultTier) > 0);
+            var tasks = new List<PollTaskDefinition> { lowerForce, definition, defaultTier };
+            tasks.Sort();
+            Assert.Equal(new long[] { 3, 1, 2 }, tasks.Select(t => t.Id));
         }
 
         [Fact]

@@ -77,7 +77,7 @@ namespace Server.Data.PollTasks
 		public virtual int CompareTo(PollTaskDefinition other)
 		{
 			// Ranking applies only when both tasks read a meter from an OID; any other pair orders
-			// by Id alone.
+			// by Type, then by Id.
 			if (this.Type == PollTaskType.MeterFromOid &&
 			    other.Type == PollTaskType.MeterFromOid)
 			{
@@ -232,6 +232,10 @@ namespace Server.Data.PollTasks
 			}
 
 			// Null other throws here and above; callers must not compare against null.
+			if (Type != other.Type)
+			{
+				return Type.CompareTo(other.Type);
+			}
 			return Id.CompareTo(other.Id);
 		}
 	}
