@@ -5,9 +5,11 @@ using System.Net;
 using System.Runtime.Serialization;
 using System.Xml;
 using _valrevel.SnmpReportDto;
+using Agent.Data.CollectedData;
 using Agent.Data.Helpers;
 using Agent.Data.Remote;
 using Agent.SnmpService;
+using Agent.SnmpService.Manager.Discoverer;
 using PrinterModel = Server.Data.PrinterModel;
 using Xunit;
 
@@ -29,6 +31,10 @@ namespace Tests
             Assert.Equal(new[] { "1.3.6.1.4.1.55501.1.40", "1.3.6.1.4.1.55502.2.200" }, printers.Select(p => p.SysObjectId));
             Assert.Equal("(1.3.6.1.4.1.55501.1.40.1, Chroma Print CP-4000 Color)", printers[0].PrinterKey);
             Assert.Equal("Graphite Works GW-200 Laser Printer", printers[1].Description);
+
+            var silent = new DiscoveredPrinter(IPAddress.Parse("127.0.0.9")) { SysObjectId = "1.3.6.1.4.1.55501.1.40" };
+            new DiscoverPrinterQuery().ReloadSysObjectId(silent);
+            Assert.Equal("1.3.6.1.4.1.55501.1.40", silent.SysObjectId);
         }
 
         [Fact]

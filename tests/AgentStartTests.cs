@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using Agent.Data.Remote;
 using Agent.SnmpService;
 using Agent.SnmpService.Manager;
@@ -51,6 +52,16 @@ namespace Tests
             Assert.True(StandIns.Logged("Configuration invalid"));
             Assert.False(service.IsConfigured);
             Assert.Null(service.GetAgentStatus().NextPoll);
+
+            // A connection set meanwhile starts the workers once; the retrying thread then
+            // finds the agent configured and starts no second set.
+            var started = StandIns.Count("Starting discovery thread");
+            var ok = StandIns.Count("Configuration is ok");
+            service.SetConfigConnection(StandIns.Connection());
+            Assert.True(service.IsConfigured);
+            StandIns.WaitFor(() => StandIns.Count("Configuration is ok") > ok, 70);
+            Thread.Sleep(1000);
+            Assert.Equal(started + 1, StandIns.Count("Starting discovery thread"));
             service.OnStop();
         }
 
@@ -84,6 +95,12 @@ namespace Tests
             missing.ReadConfiguration();
             Assert.Null(missing.ConfigConnection.ServerUri);
             Assert.Equal(ProxyType.None, missing.ConfigConnection.ProxyType);
+
+            written.LocationGuid = null;
+            new EnvironmentSettings(folder).SetConfigConnection(written);
+            read.ReadConfiguration();
+            Assert.Null(read.ConfigConnection.LocationGuid);
+            Assert.Equal(written.ProxyUri, read.ConfigConnection.ProxyUri);
         }
 
         [Fact]

@@ -44,7 +44,7 @@ namespace Tests
         {
             var installer = Path.Combine(Path.GetTempPath(), "SharpAutoUpdater", "agent-setup.msi");
             File.Delete(installer);
-            var failures = Count(Failed);
+            var failures = StandIns.Count(Failed);
 
             Check(new AutoUpdateManager(Descriptor("AgentUpdate.xml"), 1, null), () => StandIns.Logged("Autoupdater downloaded new installation to " + installer) && StandIns.Logged(Failed, failures));
 
@@ -55,8 +55,8 @@ namespace Tests
         [Fact]
         public void AVersionThatIsNotNewerIsNotDownloaded()
         {
-            var downloads = Count("Autoupdater downloaded new installation");
-            var checks = Count(Checked);
+            var downloads = StandIns.Count("Autoupdater downloaded new installation");
+            var checks = StandIns.Count(Checked);
 
             Check(new AutoUpdateManager(Descriptor("AgentUpdate-old.xml"), 1, null), () => StandIns.Logged(Checked, checks));
 
@@ -66,7 +66,7 @@ namespace Tests
         [Fact]
         public void AnUnreachableServerIsLoggedAndCheckedAgain()
         {
-            var failures = Count(Failed);
+            var failures = StandIns.Count(Failed);
 
             Check(new AutoUpdateManager("http://127.0.0.1:18799/AgentUpdate.xml", 1, null), () => StandIns.Logged(Failed, failures + 1));
         }
@@ -79,7 +79,7 @@ namespace Tests
             var descriptor = Descriptor("AgentUpdate-old.xml").Replace("127.0.0.1", Proxy.ServerName);
             using (var proxy = new Proxy())
             {
-                var checks = Count(Checked + " using Proxy");
+                var checks = StandIns.Count(Checked + " using Proxy");
 
                 Check(new AutoUpdateManager(descriptor, 1, null, ProxyAuthentication.Basic, "http://127.0.0.1:" + proxy.Port, "agent", "secret"),
                     () => StandIns.Logged(Checked + " using Proxy", checks));
@@ -93,20 +93,12 @@ namespace Tests
         public void StopEndsTheChecks()
         {
             var updates = new AutoUpdateManager(Descriptor("AgentUpdate-old.xml"), 1, null);
-            var checks = Count(Checked);
+            var checks = StandIns.Count(Checked);
             Check(updates, () => StandIns.Logged(Checked, checks));
 
-            var stopped = Count(Checked);
+            var stopped = StandIns.Count(Checked);
             Thread.Sleep(2500);
-            Assert.Equal(stopped, Count(Checked));
-        }
-
-        private static int Count(string message)
-        {
-            var count = 0;
-            while (StandIns.Logged(message, count))
-                count++;
-            return count;
+            Assert.Equal(stopped, StandIns.Count(Checked));
         }
 
         /// <summary>

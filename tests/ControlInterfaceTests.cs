@@ -55,8 +55,8 @@ namespace Tests
             Assert.Equal("Some left", byMac.InputTrays[1].CurrentCapacityText);
             Assert.Equal("CP4K-0001234", _control.GetPolledDeviceOld(colour.IpAddress).SerialNumber);
 
-            Assert.Throws<NullReferenceException>(() => _control.GetPolledDeviceOld(IPAddress.Parse("127.0.0.9")));
-            Assert.Throws<NullReferenceException>(() => _control.GetPolledDevice(colour.IpAddress, new byte[6]));
+            Assert.Null(_control.GetPolledDeviceOld(IPAddress.Parse("127.0.0.9")));
+            Assert.Null(_control.GetPolledDevice(colour.IpAddress, new byte[6]));
         }
 
         [Fact]

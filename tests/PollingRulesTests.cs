@@ -6,6 +6,7 @@ using Agent.Data.CollectedData;
 using Agent.Data.Helpers;
 using Agent.SnmpService.Manager;
 using Agent.SnmpService.Manager.Polling;
+using Agent.SnmpService.Manager.Tasks;
 using Server.Data;
 using Server.Data.PollTasks;
 using Xunit;
@@ -210,6 +211,17 @@ namespace Tests
             var tomorrow = DateTime.Today.AddDays(1);
             Assert.Equal(tomorrow.AddHours(6), Schedule(TimeSpan.FromHours(6), TimeSpan.FromHours(18)).NextAfter(DateTime.Today.AddHours(17.5)));
             Assert.Equal(tomorrow.AddDays(1).AddHours(6), Schedule(TimeSpan.FromHours(6), TimeSpan.FromHours(18), tomorrow.DayOfWeek).NextAfter(DateTime.Today.AddHours(17.5)));
+
+            // A first run after today's window has closed, or on a disabled day, waits for the
+            // next window's opening.
+            Assert.Equal(tomorrow, Schedule(TimeSpan.Zero, TimeSpan.FromSeconds(1)).NextAfter(DateTime.MinValue));
+            Assert.Equal(tomorrow, Schedule(TimeSpan.Zero, new TimeSpan(23, 59, 59), DateTime.Today.DayOfWeek).NextAfter(DateTime.MinValue));
+        }
+
+        [Fact]
+        public void ATaskListEndsBeforeAnyRun()
+        {
+            new ThreadedTasklist().Terminate();
         }
     }
 }

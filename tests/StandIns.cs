@@ -91,7 +91,15 @@ namespace Tests
         /// </summary>
         public static bool Logged(string message, int times)
         {
-            return Log.GetEvents().Count(e => e.RenderedMessage.Contains(message)) > times;
+            return Count(message) > times;
+        }
+
+        /// <summary>
+        /// How many log lines hold the message.
+        /// </summary>
+        public static int Count(string message)
+        {
+            return Log.GetEvents().Count(e => e.RenderedMessage.Contains(message));
         }
 
         private static MemoryAppender StartLog()

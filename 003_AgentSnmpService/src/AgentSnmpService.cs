@@ -150,9 +150,10 @@ namespace Agent.SnmpService
 
         protected void StopWorkers()
         {
-            _pollingManager.Stop();
-            _discoveryManager.Stop();
-            _autoUpdateManager.Stop();
+            // Workers that were never started have nothing to stop.
+            if (_pollingManager != null) _pollingManager.Stop();
+            if (_discoveryManager != null) _discoveryManager.Stop();
+            if (_autoUpdateManager != null) _autoUpdateManager.Stop();
             _reportStopping = true;
 
             _log.Info("Waiting for manager Threads");
@@ -198,7 +199,8 @@ namespace Agent.SnmpService
                     _log.Error("Exception occured trying to get agent version from db", e);
                 }
                     
-                StartWorkers(); 
+                // SetConfigConnection may have connected and started them while this thread slept.
+                if (_pollingManager == null) StartWorkers(); 
             }
             else {
                 _log.Info("Configuration invalid");

@@ -190,6 +190,12 @@ namespace Agent.SnmpService.Manager
 				_configServer.Close();
 				_configServer = null;
 			}
+			else if (_configServer != null)
+			{
+				// A faulted or never opened client can only be aborted.
+				_configServer.Abort();
+				_configServer = null;
+			}
 		}
 
 		public bool ReconnectToConfigServer(EnvironmentSettings settings)

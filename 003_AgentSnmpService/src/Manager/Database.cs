@@ -100,6 +100,7 @@ namespace Agent.SnmpService.Manager
             catch (SQLiteException ex)
             {
                 _log.Fatal("Error opening " + _dbFile, ex);
+                Connection.Dispose();
                 throw;
             }
 

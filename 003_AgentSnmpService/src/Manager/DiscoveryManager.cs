@@ -104,8 +104,13 @@ namespace Agent.SnmpService.Manager {
 				}
 				else {
 					if (NextRun.HasValue) {
-						DateTime tmp = NextRun.Value;
-						tmp.AddMinutes(5);
+						// Polling is running: waits five minutes here, as the loop's start computes
+						// the same NextRun again from the last run.
+						DateTime tmp = DateTime.Now;
+						NextRun = tmp.AddMinutes(5);
+						while (DateTime.Now < NextRun && !Cancellation.IsCancellationRequested) {
+							Thread.Sleep(250);
+						}
 					}
 				}
 				Log.InfoFormat("Ended discovery");

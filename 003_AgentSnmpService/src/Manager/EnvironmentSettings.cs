@@ -60,7 +60,7 @@ namespace Agent.SnmpService.Manager
                
                 ConfigConnection = new ConfigConnection
                 {
-                    LocationGuid = new Guid(main.GetString("LocationGuid")),
+                    LocationGuid = string.IsNullOrEmpty(main.GetString("LocationGuid")) ? (Guid?)null : new Guid(main.GetString("LocationGuid")),
                     ServerUri = new Uri(main.GetString("ConfigServerUrl")),
                     ProxyType = (ProxyType)Enum.Parse(typeof(ProxyType), main.GetString("ProxyType"))
                 };

@@ -133,8 +133,8 @@ namespace Agent.SnmpService.Manager {
 				var goToNextDay = false;
 				var scanTimeUp = false;
 
-				// First run: start now if today's window already opened, else at its opening, then
-				// move to an enabled day.
+				// First run: start now if today's window is open, else at its opening (tomorrow's
+				// once it has closed), then move to an enabled day.
 				if (LastRunTime == DateTime.MinValue) {
 					goToNextDay = true;
 					if (activeFrom < DateTime.Now) {
@@ -142,6 +142,7 @@ namespace Agent.SnmpService.Manager {
 					}else{
 						NextRunTime = activeFrom;
 					}
+					scanTimeUp = NextRunTime > activeTo;
 				} else {
 					NextRunTime = LastRunTime + Config.ScanFrequency;
 					// If the next interval passes today's end, the run moves to tomorrow's start,
@@ -157,9 +158,10 @@ namespace Agent.SnmpService.Manager {
 
 				if (goToNextDay) {
 					// Indexed by DayOfWeek, so EnabledOnDays needs seven entries; with none
-					// enabled this never ends, which IsConfigured guards against in Start.
+					// enabled this never ends, which IsConfigured guards against in Start. A
+					// later day starts at its window's opening.
 					while (!Config.EnabledOnDays[(int)NextRunTime.DayOfWeek]) {
-						NextRunTime = NextRunTime + new TimeSpan(1, 0, 0, 0);
+						NextRunTime = NextRunTime.Date + new TimeSpan(1, 0, 0, 0) + Config.ActiveFrom.TimeOfDay;
 					}
 				}
 			} catch (Exception error) {

@@ -40,7 +40,9 @@ namespace Agent.SnmpService.Manager {
 
 		protected void RunPolling(Agent.Data.CollectedData.Poll poll, Agent.Data.CollectedData.DiscoveredPrinter printer) {
 			try {
-				IpScanned += 1;
+				lock (this) {
+					IpScanned += 1;
+				}
 				CurrentIp = printer.IpAddress.ToString();
 				var dp = new DiscoveredPrinter(printer.IpAddress);
 				new DiscoverPrinterQuery().ReloadMac(dp);

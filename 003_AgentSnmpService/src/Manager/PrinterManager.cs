@@ -889,12 +889,15 @@ ORDER BY  a.discoveredPrinterID asc, a.MeterTime DESC)";
 
 
         /// <summary>
-        /// Picks the reading with the highest pollID for the first printer found at this address.
-        /// If no printer is stored at the address, disco is null and the access below throws.
+        /// Picks the reading with the highest pollID for the first printer found at this address,
+        /// or null when no printer is stored there.
         /// </summary>
         public PolledPrinter GetLastPolledOld(IPAddress ip)
         {
             DiscoveredPrinter disco = GetByIp(ip);
+            if (disco == null) {
+                return null;
+            }
             using (SQLiteCommand cmd = Database.Connection.CreateCommand())
             {
                 cmd.CommandText = @"select ID
@@ -921,6 +924,9 @@ ORDER BY  a.discoveredPrinterID asc, a.MeterTime DESC)";
         public PolledPrinter GetLastPolled(IPAddress ip, Byte [] macData)
         {
             DiscoveredPrinter disco = GetByIpAndMac(ip, macData);
+            if (disco == null) {
+                return null;
+            }
             using (SQLiteCommand cmd = Database.Connection.CreateCommand())
             {
                 cmd.CommandText = @"select ID

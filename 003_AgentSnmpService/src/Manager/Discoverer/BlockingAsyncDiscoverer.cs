@@ -81,7 +81,7 @@ namespace Agent.SnmpService.Manager.Discoverer
                     }
 
                     Thread.Sleep(SendPause);
-                    var endPoint = new IPEndPoint(address, 161);
+                    var endPoint = new IPEndPoint(address, Port);
                     var newRequest = new SnmpDiscoveryRequest(endPoint, Version, Community);
                     try
                     {
@@ -170,6 +170,7 @@ namespace Agent.SnmpService.Manager.Discoverer
             if (IsRunning) throw new NotSupportedException("already running");
 
             IsRunning = true;
+            SendingComplete = false;
             Cancellation = cancellation;
             Discoveries = new List<SnmpDiscoveryResponse>();
             Socket = new System.Net.Sockets.UdpClient(AddressFamily.InterNetwork);
@@ -180,15 +181,18 @@ namespace Agent.SnmpService.Manager.Discoverer
                 Addresses = addresses.GetEnumerator();
                 if (Addresses.MoveNext())
                 {
+                    // Stays true only when every first send failed, so no send callback will end the sending.
+                    var noneSent = true;
                     do
                     {
                         try
                         {
 
-                            var endPoint = new IPEndPoint(Addresses.Current, 161);
+                            var endPoint = new IPEndPoint(Addresses.Current, Port);
                             var request = new SnmpDiscoveryRequest(endPoint, Version, Community);
                             Socket.BeginSend(request.Bytes, request.Bytes.Length,
                                 endPoint, SendCallback, request);
+                            noneSent = false;
                             break;
                         }
                         catch (Exception e)
@@ -198,6 +202,7 @@ namespace Agent.SnmpService.Manager.Discoverer
                         }
                     }
                     while (Addresses.MoveNext());
+                    if (noneSent) SendingComplete = true;
                     do
                     {
                         try

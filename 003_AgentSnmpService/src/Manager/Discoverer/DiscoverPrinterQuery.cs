@@ -67,6 +67,8 @@ namespace Agent.SnmpService.Manager.Discoverer
         {
             var query = SnmpQuery.Factory.Create(printer);
             var res = query.Query(SysObjectId, null, null);
+            // A device that does not answer keeps the sysObjectId it had.
+            if (res == null) return;
             printer.SysObjectId = string.Join(".", ((ObjectIdentifier)res.Pdu.Variables[0].Data).ToNumerical());
             if (printer.SysObjectId == "1.3.6.1")
             {

@@ -179,7 +179,8 @@ namespace Agent.SnmpService.Manager.Polling
 					// Only the first idnumeric.Length numbers are compared, so any reply under the
 					// base OID continues the walk.
 					var returnArray = returnOid.Id.ToNumerical().Take(idnumeric.Length).ToArray();
-					continueFlag = returnArray.SequenceEqual(idnumeric);
+					// In v2 the end of the device's view comes back under the requested OID.
+					continueFlag = returnArray.SequenceEqual(idnumeric) && returnOid.Data.TypeCode != SnmpType.EndOfMibView;
 
 					
 					if (continueFlag)

@@ -97,13 +97,12 @@ namespace Agent.SnmpService.Manager.SNMPHelpers
                 ISnmpMessage msg;
                 try
                 {
-                    // On timeout the same request is repeated, so a device that never answers
-                    // keeps this loop running indefinitely.
                     msg = new GetNextRequestMessage(1, ProtocolData.Ver, new OctetString(ProtocolData.Community), inputList).GetResponse(1000, target);
                 }
                 catch (TimeoutException)
                 {
-                    continue;
+                    // A device that stops answering ends the walk with what it gave so far.
+                    break;
                 }
 
                 var responsePdu = msg.Pdu;
@@ -117,7 +116,8 @@ namespace Agent.SnmpService.Manager.SNMPHelpers
                 inputList.Clear();
                 Variable variable = responsePdu.Variables[0];
                 var variableOid = variable.Id.ToNumerical().Take(oid.Length).ToArray();
-                looping = variableOid.SequenceEqual(oid);
+                // In v2 the end of the device's view comes back under the requested OID.
+                looping = variableOid.SequenceEqual(oid) && variable.Data.TypeCode != SnmpType.EndOfMibView;
                 if (looping)
                 {
                     outputList.Add(msg);

@@ -88,15 +88,17 @@ namespace Agent.SnmpService.Manager.Tasks
             {
                 Terminating = true;
                 _log.Info("Closing taskmgr threads...");
-                while (Terminating)
+                // A manager thread that ended just before Terminating was set never clears it.
+                while (Terminating && _managerThread.IsAlive)
                 {
                     Thread.Sleep(50);
                 }
+                Terminating = false;
                 _log.Info("Closed taskmgr threads...");
             }
 
-            // Runs whether or not the wait above happened.
-            if (_tasks.OnListTerminated != null)
+            // Runs whether or not the wait above happened, once a run has handed in its tasks.
+            if (_tasks != null && _tasks.OnListTerminated != null)
             {
                 _log.Info("onTerminated()...");
                 _tasks.OnListTerminated();
