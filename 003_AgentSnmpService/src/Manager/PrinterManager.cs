@@ -992,7 +992,7 @@ ORDER BY  a.discoveredPrinterID asc, a.MeterTime DESC)";
                             Name = (string)reader["printerName"],
                             Manufacturer = (string)reader["printerManufacturer"],
                             Technology = (long)reader["printerTechnology"],
-                            IsColor = (reader.Get<long>("isColor") == 1),
+                            IsColor = reader.Get<long>("isColor").HasValue ? reader.Get<long>("isColor") == 1 : (bool?)null,
                             Model = reader.GetValue<string>("model"),
                             SerialNumber = reader.GetValue<string>("serialNumber"),
                             PrintTotal = reader.Get<long>("printTotal"),

@@ -85,7 +85,7 @@ namespace Agent.SnmpService.Manager.Discoverer
                     var newRequest = new SnmpDiscoveryRequest(endPoint, Version, Community);
                     try
                     {
-                        Socket.BeginSend(request.Bytes, request.Bytes.Length,
+                        Socket.BeginSend(newRequest.Bytes, newRequest.Bytes.Length,
                             endPoint, SendCallback, newRequest);
                     }
                     catch (Exception ex)

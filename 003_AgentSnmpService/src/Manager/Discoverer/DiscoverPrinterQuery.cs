@@ -38,7 +38,8 @@ namespace Agent.SnmpService.Manager.Discoverer
             uint count = 0;
             foreach (var ifType in ifTypes)
             {
-                count++;
+                // The ifIndex is the last number of the row's OID; indexes need not run from 1.
+                count = ifType.Pdu.Variables[0].Id.ToNumerical().Last();
                 var type = ifType.Pdu.Variables[0].Data;
                 if (!(type.TypeCode == SnmpType.Integer32 && (((Integer32) type).ToInt32() == Identifiers.InterfaceTypeEthernet ||
                                                               ((Integer32) type).ToInt32() == Identifiers.InterfaceTypeEthernetIso88023)))

@@ -1481,7 +1481,7 @@ namespace Agent.SnmpService.Manager.Polling
             {
                 // A missing or empty MAC gives "N/A". Otherwise the MAC's text form stands in as
                 // the serial number.
-                if (printer.Discovery.MacAddress == null || printer.Discovery.MacAddress == PhysicalAddress.None)
+                if (printer.Discovery.MacAddress == null || printer.Discovery.MacAddress.Equals(PhysicalAddress.None))
                     printer.SerialNumber = "N/A";
                 else
                     printer.SerialNumber = printer.Discovery.MacAddress.ToString();

@@ -112,7 +112,7 @@ namespace Agent.SnmpService.Manager.Polling
 			ISnmpMessage response;
 			try
 			{
-				response = new GetRequestMessage(1, Agent.SnmpService.Manager.SNMPHelpers.ProtocolData.Ver, new OctetString(_community), variables).GetResponse(_timeout, ep);
+				response = new GetRequestMessage(1, _version, new OctetString(_community), variables).GetResponse(_timeout, ep);
 				_log.DebugFormat("Received response to req message from {0}:{1}", _ip, _port);
 				int code = response.Pdu.ErrorStatus.ToInt32();
 				// A reply with a non-zero error status throws instead of being returned; a timeout

@@ -166,6 +166,8 @@ namespace Agent.SnmpService.Manager.Tasks
                 WaitHandle.WaitAll(_resetEvents);
                 // Cleared only after every worker has signalled, so no worker is still reading it.
                 _iter = null;
+                foreach (var resetEvent in _resetEvents)
+                    resetEvent.Close();
 
                 _log.Info("Finished discovery");
 
