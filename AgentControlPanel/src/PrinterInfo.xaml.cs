@@ -78,11 +78,10 @@ namespace Agent.ControlPanel {
             // empty cell instead of raising an error.
             foreach (var header in HeadersSupplies)
             {
-                var headerLocalVar = header;
                 var textColumn = new DataGridTextColumn
                 {
-                    Header = headerLocalVar.Key,
-                    Binding = new Binding(headerLocalVar.Value)
+                    Header = header.Key,
+                    Binding = new Binding(header.Value)
                 };
                 grdSupplies.Columns.Add(textColumn);
             }
@@ -91,11 +90,10 @@ namespace Agent.ControlPanel {
             grdInputs.IsReadOnly = true;
             foreach (var header in HeadersInputs)
             {
-                var headerLocalVar = header;
                 var textColumn = new DataGridTextColumn
                 {
-                    Header = headerLocalVar.Key,
-                    Binding = new Binding(headerLocalVar.Value)
+                    Header = header.Key,
+                    Binding = new Binding(header.Value)
                 };
                 grdInputs.Columns.Add(textColumn);
             }
@@ -104,11 +102,10 @@ namespace Agent.ControlPanel {
             grdOutputs.IsReadOnly = true;
             foreach (var header in HeadersOutputs)
             {
-                var headerLocalVar = header;
                 var textColumn = new DataGridTextColumn
                 {
-                    Header = headerLocalVar.Key,
-                    Binding = new Binding(headerLocalVar.Value)
+                    Header = header.Key,
+                    Binding = new Binding(header.Value)
                 };
                 grdOutputs.Columns.Add(textColumn);
             }
@@ -117,11 +114,10 @@ namespace Agent.ControlPanel {
             grdCovers.IsReadOnly = true;
             foreach (var header in HeadersCovers)
             {
-                var headerLocalVar = header;
                 var textColumn = new DataGridTextColumn
                 {
-                    Header = headerLocalVar.Key,
-                    Binding = new Binding(headerLocalVar.Value)
+                    Header = header.Key,
+                    Binding = new Binding(header.Value)
                 };
                 grdCovers.Columns.Add(textColumn);
             }
@@ -156,12 +152,12 @@ namespace Agent.ControlPanel {
             // and the window closes before anything is read.
             if (printer == null)
             {
-                var lvErrorMessageBox = new ErrorMessageBox(
+                var box = new ErrorMessageBox(
                     "No data collected for this printer yet.",
                     "Info",
                     new Uri("http://support.example/entries/355724-agent-trouble-shooter-when-having-problems-with-agents"));
 
-                lvErrorMessageBox.ShowDialog();
+                box.ShowDialog();
 
                 this.Close();
                 // This return is required. Close does not stop the rest of this method from
