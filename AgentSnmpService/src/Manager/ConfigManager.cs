@@ -128,37 +128,37 @@ namespace Agent.SnmpService.Manager
 
         public AgentConfigServiceClient GetConection()
         {
-            AgentConfigServiceClient _configServer = new AgentConfigServiceClient();
+            AgentConfigServiceClient configServer = new AgentConfigServiceClient();
             try
             {
-                EnvironmentSettings _settings  = new EnvironmentSettings();
-                _settings.ReadConfiguration();
-                _configServer = new AgentConfigServiceClient();
-                _log.InfoFormat("Connecting to {0}", _settings.ConfigConnection.ServerUri);
-                _configServer.Endpoint.Address = new EndpointAddress(_settings.ConfigConnection.ServerUri);
+                EnvironmentSettings settings  = new EnvironmentSettings();
+                settings.ReadConfiguration();
+                configServer = new AgentConfigServiceClient();
+                _log.InfoFormat("Connecting to {0}", settings.ConfigConnection.ServerUri);
+                configServer.Endpoint.Address = new EndpointAddress(settings.ConfigConnection.ServerUri);
 
-                BasicHttpBinding binding = CreateBinding(_settings);
+                BasicHttpBinding binding = CreateBinding(settings);
 
 
 
-                if (_settings.ConfigConnection.ProxyType == ProxyType.None)
+                if (settings.ConfigConnection.ProxyType == ProxyType.None)
                 {
                     _log.InfoFormat("Proxy: none");
                 }
-                else if (_settings.ConfigConnection.ProxyType == ProxyType.Manual)
+                else if (settings.ConfigConnection.ProxyType == ProxyType.Manual)
                 {
                     _log.InfoFormat("Proxy: manual");
-                    if (_settings.ConfigConnection.ProxyAuth == ProxyAuthentication.None)
+                    if (settings.ConfigConnection.ProxyAuth == ProxyAuthentication.None)
                     {
                         binding.UseDefaultWebProxy = false;
-                        binding.ProxyAddress = _settings.ConfigConnection.ProxyUri;
+                        binding.ProxyAddress = settings.ConfigConnection.ProxyUri;
 
                     }
-                    else if (_settings.ConfigConnection.ProxyAuth == ProxyAuthentication.Basic)
+                    else if (settings.ConfigConnection.ProxyAuth == ProxyAuthentication.Basic)
                     {
                         _log.InfoFormat("Proxy: basic credentials");
-                        WebProxy myProxy = new WebProxy(_settings.ConfigConnection.ProxyUri, true);
-                        myProxy.Credentials = new NetworkCredential(_settings.ConfigConnection.Username, _settings.ConfigConnection.Password);
+                        WebProxy myProxy = new WebProxy(settings.ConfigConnection.ProxyUri, true);
+                        myProxy.Credentials = new NetworkCredential(settings.ConfigConnection.Username, settings.ConfigConnection.Password);
                         WebRequest.DefaultWebProxy = myProxy;
                         binding.ProxyAddress = null;
                         binding.UseDefaultWebProxy = true;
@@ -166,11 +166,11 @@ namespace Agent.SnmpService.Manager
                     }
                 }
 
-                _configServer.Endpoint.Binding = binding;
+                configServer.Endpoint.Binding = binding;
 
-                _configServer.Open();
+                configServer.Open();
 
-                _locationGuid = _settings.ConfigConnection.LocationGuid;
+                _locationGuid = settings.ConfigConnection.LocationGuid;
 
             }
             catch (Exception ex)
@@ -179,7 +179,7 @@ namespace Agent.SnmpService.Manager
                 _location = null;
             }
 
-            return _configServer;
+            return configServer;
         }
 
 
@@ -249,12 +249,12 @@ namespace Agent.SnmpService.Manager
 			List<PollTaskDefinition> results = new List<PollTaskDefinition>();
 
 
-			var _configServer = new AgentConfigServiceClient();
+			var configServer = new AgentConfigServiceClient();
 			try
 			{
-				_configServer = GetConection();
-				results = _configServer.GetReadersFor(printerKey, sysObjectId);
-				_configServer.Close();
+				configServer = GetConection();
+				results = configServer.GetReadersFor(printerKey, sysObjectId);
+				configServer.Close();
 			}
 			catch (Exception ex)
 			{
@@ -262,10 +262,10 @@ namespace Agent.SnmpService.Manager
 			}
 			finally
 			{
-				if (_configServer.State == CommunicationState.Faulted)
-					_configServer.Abort();
-				else if (_configServer.State == CommunicationState.Opened)
-					_configServer.Close();
+				if (configServer.State == CommunicationState.Faulted)
+					configServer.Abort();
+				else if (configServer.State == CommunicationState.Opened)
+					configServer.Close();
 			}
 			
 

@@ -35,11 +35,11 @@ namespace Agent.SnmpService.Manager.Discoverer
             // try to access the ethernet interfaces
             var ifTypes = query.QueryList(IntfType);
 
-            uint count = 0;
+            uint ifIndex = 0;
             foreach (var ifType in ifTypes)
             {
                 // The ifIndex is the last number of the row's OID; indexes need not run from 1.
-                count = ifType.Pdu.Variables[0].Id.ToNumerical().Last();
+                ifIndex = ifType.Pdu.Variables[0].Id.ToNumerical().Last();
                 var type = ifType.Pdu.Variables[0].Data;
                 if (!(type.TypeCode == SnmpType.Integer32 && (((Integer32) type).ToInt32() == Identifiers.InterfaceTypeEthernet ||
                                                               ((Integer32) type).ToInt32() == Identifiers.InterfaceTypeEthernetIso88023)))
@@ -47,7 +47,7 @@ namespace Agent.SnmpService.Manager.Discoverer
                     continue;
                 }
 
-                var ethMac = query.Query(IntfPhysicalAddress, count, null);
+                var ethMac = query.Query(IntfPhysicalAddress, ifIndex, null);
                 if (ethMac != null)
                 {
                     var phyAddress = ((OctetString)ethMac.Pdu.Variables[0].Data).ToPhysicalAddress();

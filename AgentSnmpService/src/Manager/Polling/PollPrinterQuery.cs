@@ -631,10 +631,10 @@ namespace Agent.SnmpService.Manager.Polling
             try
             {
                 var result = query.Query(PrinterName).Pdu.Variables[0];
-                var serialNumber = ((OctetString)result.Data).ToString(Encoding.ASCII);
-                EventSuccess("PrinterName", "System", PrinterName, "Valie is {0}", serialNumber);
+                var name = ((OctetString)result.Data).ToString(Encoding.ASCII);
+                EventSuccess("PrinterName", "System", PrinterName, "Valie is {0}", name);
                 UpdateSuccess = true;
-                return serialNumber;
+                return name;
             }
             catch (Exception ex)
             {
