@@ -224,12 +224,11 @@ namespace Agent.SnmpService.Manager
 
                 // Foreign keys are switched off so tables can be dropped in alphabetical order
                 // without failing on references between them.
-                cmd.CommandText = string.Format("PRAGMA foreign_keys = OFF;");
+                cmd.CommandText = "PRAGMA foreign_keys = OFF;";
                 cmd.ExecuteNonQuery();
 
-                foreach (string tableName in tableNames)
+                foreach (string name in tableNames)
                 {
-                    string name = tableName;
                     // Embedded double quotes are doubled so a table name taken from sqlite_master
                     // still forms a valid quoted identifier.
                     cmd.CommandText = string.Format("DROP TABLE \"{0}\"", name.Replace("\"", "\"\""));

@@ -106,8 +106,7 @@ namespace Agent.SnmpService.Manager {
 					if (NextRun.HasValue) {
 						// Polling is running: waits five minutes here, as the loop's start computes
 						// the same NextRun again from the last run.
-						DateTime tmp = DateTime.Now;
-						NextRun = tmp.AddMinutes(5);
+						NextRun = DateTime.Now.AddMinutes(5);
 						while (DateTime.Now < NextRun && !Cancellation.IsCancellationRequested) {
 							Thread.Sleep(250);
 						}

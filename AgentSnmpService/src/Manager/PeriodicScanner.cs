@@ -20,7 +20,7 @@ namespace Agent.SnmpService.Manager {
 		public DateTime LastRunTime { get; protected set; }
 		public DateTime NextRunTime { get; protected set; }
 		public sbyte LastActiveDay { get { return Config.LastEnabledDay; } }
-		public DayOfWeek LastActiveWeekday { get { return (DayOfWeek)Enum.ToObject(typeof(DayOfWeek), Config.LastEnabledDay); } }
+		public DayOfWeek LastActiveWeekday { get { return (DayOfWeek)Config.LastEnabledDay; } }
 		public String TypeStr { get { return GetType().ToString();}}
 
 		public volatile bool Terminating;

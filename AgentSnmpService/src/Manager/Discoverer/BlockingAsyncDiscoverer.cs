@@ -134,7 +134,7 @@ namespace Agent.SnmpService.Manager.Discoverer
             catch (SocketException ex)
             {
                 // ignore connectionreset - .NET socket issue only. Unix based has a nice time out when port is unreachable.
-                if (ex.ErrorCode != 10054)
+                if (ex.ErrorCode != (int)SocketError.ConnectionReset)
                     Log.DebugFormat("Error ReceiveCallback {0} {1}", responder, ex.Message);
             }
             catch (ObjectDisposedException ex)

@@ -146,13 +146,9 @@ namespace Agent.SnmpService.Manager.Discoverer
 
         protected string LoadOIDVal(DiscoveredPrinter printer, ObjectIdentifier oid)
         {
-            String LoadedVal = "";
-
             var query = SnmpQuery.Factory.Create(printer);
             var getResult = query.Query(oid, null, null);
-            LoadedVal = ((ObjectIdentifier)getResult.Pdu.Variables[0].Data).ToString();
-
-            return LoadedVal;
+            return ((ObjectIdentifier)getResult.Pdu.Variables[0].Data).ToString();
         }
     }
 }

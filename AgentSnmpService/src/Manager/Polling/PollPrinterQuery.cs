@@ -8,6 +8,7 @@ using Lextm.SharpSnmpLib.Messaging;
 using Server.Data.PollTasks;
 using System.Diagnostics;
 using System.Net.NetworkInformation;
+using _valrevel.SnmpReportDto;
 
 namespace Agent.SnmpService.Manager.Polling
 {
@@ -914,7 +915,7 @@ namespace Agent.SnmpService.Manager.Polling
                 
                 // Only supplies with these type codes count as toner for the level fields and for
                 // the color check below.
-                var tonerTypes = new List<long>() { 3, 5, 6, 7, 21 };
+                var tonerTypes = new List<long>() { (long)ConsumableType.Toner, (long)ConsumableType.Ink, (long)ConsumableType.InkCartridge, (long)ConsumableType.InkRibbon, (long)ConsumableType.TonerCartridge };
                 // Process supplies
                 foreach (var sup in printer.Supplies)
                 {
