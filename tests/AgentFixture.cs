@@ -45,6 +45,9 @@ namespace Tests
         public static Poll PollNow(int seconds = 60)
         {
             var before = AgentProgram.PrinterManager.GetLastPoll().Id;
+            // A poll is stored as ended before the poller schedules its next run, which would
+            // overwrite a force made in between: force only once it sleeps until that run.
+            StandIns.WaitFor(() => AgentProgram.Service.GetAgentStatus().NextPoll > DateTime.Now, seconds);
             AgentProgram.Service.ForcePollingNow();
             StandIns.WaitFor(() => AgentProgram.PrinterManager.GetLastPoll().Id > before, seconds);
             return AgentProgram.PrinterManager.GetLastPoll();
