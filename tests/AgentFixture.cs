@@ -22,6 +22,14 @@ namespace Tests
         {
             AgentProgram.Create(StandIns.FreshDataFolder());
             StandIns.OnOwnThread(() => AgentProgram.Service.OnStart(new string[0]));
+            // Discovery that finds the start's first poll running waits five minutes: once that
+            // poll is done, an unstarted discovery is forced, as the control panel would.
+            StandIns.WaitFor(() => AgentProgram.Service.GetAgentStatus().NextPoll > DateTime.Now, 60);
+            if (AgentProgram.Service.GetAgentStatus().PreviousDiscovery == DateTime.MinValue)
+            {
+                AgentProgram.Service.ForceDiscoveryNow();
+            }
+
             StandIns.WaitFor(() => Reading(StandIns.Colour) != null && Reading(StandIns.Mono) != null && AgentProgram.Service.GetAgentStatus().PreviousReportSuccess, 90);
         }
 
